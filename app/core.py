@@ -26,17 +26,19 @@ def connect():
     path = os.path.join(profile_dir(), "rc360.sqlite")
     db = sqlite3.connect(path)
     db.row_factory = sqlite3.Row
-    with open(os.path.join(APP, "schema.sql"), encoding="utf-8") as f:
-        db.executescript(f.read())
-    for extra in sorted(glob.glob(os.path.join(APP, "sql", "*.sql"))):
-        with open(extra, encoding="utf-8") as f:
-            db.executescript(f.read())
+    schema(db)
     if db.execute("SELECT COUNT(*) FROM meta WHERE key='encrypted'").fetchone()[0] == 0:
         db.execute("INSERT INTO meta(key, value) VALUES('encrypted', ?)", ("1" if os.environ.get("RC360_PROTECTED") == "1" else "0",))
     if db.execute("SELECT COUNT(*) FROM users").fetchone()[0] == 0:
         db.execute("INSERT INTO users(name, role, enabled) VALUES(?, 'Administrateur', 1)", (user(),))
     db.commit()
     return db
+
+
+def schema(db):
+    for path in [os.path.join(APP, "schema.sql")] + sorted(glob.glob(os.path.join(APP, "sql", "*.sql"))):
+        with open(path, encoding="utf-8") as f:
+            db.executescript(f.read())
 
 
 def action(name, role="op", write=None):
