@@ -231,7 +231,7 @@ internal partial class ReceptionApp {
    dialog.ShowDialog();
   }
  }
- private sealed class MailboxDraft {
+ private sealed class MailboxDraftForm {
   public Dictionary<string, object> account;
   public ReceptionApp app;
   public void Prepare(Dictionary<string, object> d){
@@ -308,7 +308,7 @@ internal partial class ReceptionApp {
    }
   }
  }
- private sealed class ApiWatch {
+ private sealed class ApiWatchScope {
   public Dictionary<string, object> r;
   public ReceptionApp app;
   public void Save(Dictionary<string, object> p){
@@ -321,7 +321,7 @@ internal partial class ReceptionApp {
   public Dictionary<string, object> p;
   public bool SameRef(object x)=>S(G(x,"ref"))==S(G(p,"ref"));
  }
- private sealed class TrackingImport {
+ private sealed class TrackingImportFile {
   public OpenFileDialog file;
   public ReceptionApp app;
   public void Import(Dictionary<string, object> p){

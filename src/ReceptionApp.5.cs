@@ -173,7 +173,7 @@ partial class ReceptionApp {
         var sessions=A(Get(Get(state,"learning"),"sessions")).Where(x=>S(Get(x,"dossier"))==S(Get(d,"id"))).ToList();
         var page=V(T("Interventions — "+S(Get(d,"ref")),22,Navy,true),
           Note("Ajoutez un relevé par intervalle à effectif constant. Plusieurs jours et reprises sont possibles. Clôturez la phase lorsque toutes ses interventions sont saisies.",false),
-          H(B("+ Intervention",()=>SessionForm(d,null),true),B("Clôturer une phase",()=>Call("phase/finish",D("dossier",Get(d,"id"))),false)),
+          H(B("+ Intervention",()=>SessionForm(d,null),true),B("Clôturer une phase",new DossierSessions{app=this,d=d}.FinishPhase,false)),
           Table(new[]{"Phase","Début","Fin","Effectif","Heures-personnes","Unités"},new[]{"phase","start","end","operators","hours","units"},sessions.Select(r=>(Dictionary<string,object>)r).ToList(),delegate(Dictionary<string,object> r){SessionForm(d,r);},350),
           Note("Double-cliquez un relevé pour une correction motivée. Sa version précédente reste conservée au journal.",false));
         Modal("Interventions de réception",page,1000,720);

@@ -9,13 +9,13 @@ using System.Windows;
 using System.Windows.Controls;
 
 partial class ReceptionApp {
-  private sealed partial class cy {
+  private sealed partial class TrackingChoice {
     public void ApplyDecision(Dictionary<String, Object> p) {
       p["id"] = G(r, "id");
       p["decision"] = (Object)choice;
-      yc.Call("tracking/decision", p);
-      yc.Reload();
-      yc.Show("Suivi maritime");
+      app.Call("tracking/decision", p);
+      app.Reload();
+      app.Show("Suivi maritime");
     }
   }
 
@@ -39,7 +39,7 @@ partial class ReceptionApp {
     }
   }
 
-  private sealed class MaritimeImport {
+  private sealed class MaritimeImportFile {
     public OpenFileDialog f;
     public ReceptionApp owner;
 

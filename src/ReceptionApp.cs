@@ -77,7 +77,7 @@ internal partial class ReceptionApp
   if(detailTab=="BEX"||detailTab=="Commandes"||detailTab=="Contenu")
   {
    if(detailTab=="BEX"||detailTab=="Commandes")
-   {string f=detailTab=="BEX"?"bex":"order_ref";page.Children.Add(H(B("+ Compléter le contenu",()=>EditContent(d),true)));var grouped=content.GroupBy(x=>S(G(x,f))).Select(group=>D("ref",group.Key==""?"Non renseigné":group.Key,"lines",group.Count(),"units",F(group.Sum(x=>N(G(x,"quantity")))),"articles",String.Join(", ",group.Select(x=>S(G(x,"sku"))).Distinct()))).ToList();
+   {string f=detailTab=="BEX"?"bex":"order_ref";page.Children.Add(H(B("+ Compléter le contenu",()=>AddContent(d),true)));var grouped=content.GroupBy(x=>S(G(x,f))).Select(group=>D("ref",group.Key==""?"Non renseigné":group.Key,"lines",group.Count(),"units",F(group.Sum(x=>N(G(x,"quantity")))),"articles",String.Join(", ",group.Select(x=>S(G(x,"sku"))).Distinct()))).ToList();
     page.Children.Add(Card(V(T(detailTab+" associés au contenu disponible",16,Navy,true),Table(new[]{"Référence","Lignes","Quantité totale","Articles"},new[]{"ref","lines","units","articles"},grouped,null,380),Note("Les compteurs déclarés du dossier peuvent dépasser les références détaillées disponibles. Aucun BEX ni commande absent du contenu n’est inventé."))));
    }
    else
@@ -85,7 +85,7 @@ internal partial class ReceptionApp
   }
   else if(detailTab=="Transport")
   {
-   page.Children.Add(H(B("+ Événement manuel",()=>AddTransportEvent(d),true),B("",null)));page.Children.Add(Card(TransportTimeline(d)));
+   page.Children.Add(H(B("+ Événement manuel",()=>AddTransport(d),true),B("",null)));page.Children.Add(Card(TransportTimeline(d)));
   }
   else if(detailTab=="Documents")
   {
@@ -98,8 +98,8 @@ internal partial class ReceptionApp
   else if(detailTab=="Historique")Audit(S(G(d,"id")));
   else
   {
-   var info=V(T("Informations principales",14,Navy,true),Gap(12),Row("TC / référence",S(G(d,"ref"))),Row("Type de flux",S(G(d,"mode"))),Row("Date prévue",Date(G(d,"eta"))),Row("Disponibilité",Convert.ToBoolean(G(d,"available"))?"Confirmée":"À confirmer"),Row("Fournisseur",S(G(d,"supplier"))),Row("Volume",Dec(G(d,"volume"))+" m³"),Row("Unités",F(G(d,"units"))),Row("BEX / commandes",F(G(d,"bex"))+" / "+F(G(d,"orders"))),Row("ABC / couverture",S(G(d,"abc"))+" / "+(G(d,"coverage")==null?"non disponible":Dec(G(d,"coverage"))+" j")),Gap(8),B("Compléter le contenu",()=>EditContent(d)));
-   var transport=V(T("Suivi du transport",14,Navy,true),Gap(14),TransportTimeline(d),Gap(10),B("Ajouter un événement",()=>AddTransportEvent(d)),B("",null));
+   var info=V(T("Informations principales",14,Navy,true),Gap(12),Row("TC / référence",S(G(d,"ref"))),Row("Type de flux",S(G(d,"mode"))),Row("Date prévue",Date(G(d,"eta"))),Row("Disponibilité",Convert.ToBoolean(G(d,"available"))?"Confirmée":"À confirmer"),Row("Fournisseur",S(G(d,"supplier"))),Row("Volume",Dec(G(d,"volume"))+" m³"),Row("Unités",F(G(d,"units"))),Row("BEX / commandes",F(G(d,"bex"))+" / "+F(G(d,"orders"))),Row("ABC / couverture",S(G(d,"abc"))+" / "+(G(d,"coverage")==null?"non disponible":Dec(G(d,"coverage"))+" j")),Gap(8),B("Compléter le contenu",()=>AddContent(d)));
+   var transport=V(T("Suivi du transport",14,Navy,true),Gap(14),TransportTimeline(d),Gap(10),B("Ajouter un événement",()=>AddTransport(d)),B("",null));
    var alt=V(T("Analyse et recommandation",14,Navy,true),Gap(10),H(IconTile("alert",C("#F32F56"),"#FFF0F3"),V(T("À examiner",19,C("#E62D50"),true),T("Décision du responsable",11,Muted))),Gap(12),T(S(G(G(d,"priority"),"reason")),12,Navy),Gap(12),PhaseBars(new List<object>{d}),Note(S(G(G(d,"estimate"),"confidence"))+". Les événements portent leur source et leur fiabilité."),B("Planifier ce TC",()=>Show("Planning"),true),Gap(8),B("Voir les scénarios",()=>Show("Effectifs")));
    page.Children.Add(Columns(new double[]{1,1,1.15},Card(info),Card(transport),Card(alt)));
   }
