@@ -184,7 +184,7 @@ def restore_secure(db, path, phrase):
         replace(db, folder, clear=True)
     finally:
         shutil.rmtree(folder)
-    for sql in ("UPDATE mailbox_accounts SET enabled=0", "UPDATE api_connections SET enabled=0", "UPDATE mailbox_drafts SET status='Brouillon' WHERE status='Validé'"):
+    for sql in ("UPDATE mail_accounts SET enabled=0", "UPDATE api_connections SET enabled=0", "UPDATE mail_drafts SET status='Brouillon' WHERE status='Validé'"):
         db.execute(sql)
     for key in ("daily_folder", "daily_phrase"):
         db.execute("DELETE FROM meta WHERE key=?", (key,))
