@@ -9,7 +9,8 @@ class Engine:
     """app/service.py started as the shell starts it: one process, one JSON line in, one out."""
 
     def __init__(self, profile, user="DOMAINE\\admin", **env):
-        e = dict(os.environ, RC360_PROFILE=str(profile), RC360_USER=user, RC360_DPAPI_DIR=str(profile) + "-dpapi", **env)
+        e = dict(os.environ, RC360_PROFILE=str(profile), RC360_USER=user, RC360_DPAPI_DIR=str(profile) + "-dpapi")
+        e.update(env)
         self.p = subprocess.Popen([sys.executable, os.path.join(ROOT, "app", "service.py")], cwd=ROOT, env=e,
                                   stdin=subprocess.PIPE, stdout=subprocess.PIPE, text=True, encoding="utf-8")
 
@@ -40,8 +41,8 @@ class Engine:
 def engine(tmp_path):
     opened = []
 
-    def start(user="DOMAINE\\admin", **env):
-        opened.append(Engine(tmp_path / "profile", user, **env))
+    def start(user="DOMAINE\\admin", profile=None, **env):
+        opened.append(Engine(profile or tmp_path / "profile", user, **env))
         return opened[-1]
     e = start()
     e.start = start
