@@ -1,5 +1,5 @@
 """Engine core: profile, database, roles, audit, settings, estimates, secrets, the registries of actions and of state parts."""
-import base64, datetime, glob, hashlib, json, os, sqlite3, sys
+import base64, datetime, hashlib, json, os, sqlite3, sys
 
 APP = os.path.dirname(os.path.abspath(__file__))
 ROOT = os.path.dirname(APP)
@@ -36,9 +36,8 @@ def connect():
 
 
 def schema(db):
-    for path in [os.path.join(APP, "schema.sql")] + sorted(glob.glob(os.path.join(APP, "sql", "*.sql"))):
-        with open(path, encoding="utf-8") as f:
-            db.executescript(f.read())
+    with open(os.path.join(APP, "schema.sql"), encoding="utf-8") as f:
+        db.executescript(f.read())
 
 
 def action(name, role="op", write=None):

@@ -6,8 +6,7 @@ import core
 
 MODULES = ("dossiers", "historical", "planning", "finance", "learning", "tracking", "carriers", "mailbox", "connectors", "backup")
 for m in MODULES:
-    if os.path.exists(os.path.join(core.APP, m + ".py")):
-        importlib.import_module(m)
+    importlib.import_module(m)
 
 
 def answer(db, line):
