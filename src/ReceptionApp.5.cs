@@ -113,9 +113,9 @@ partial class ReceptionApp {
             // Fixed values are copied after the text boxes, so a fixed key such as "dossier" or
             // "supersedes" wins over a typed field with the same name.
             if(fixedValues!=null)foreach(var kv in fixedValues)p[kv.Key]=kv.Value;
-            // Close and Reload run only if submit returns. If the call throws, the form stays open
-            // with its entries intact.
-            submit(p);modal.Close();Reload();
+            // Close, Reload and the page's redraw run only if submit returns. If the call throws, the
+            // form stays open with its entries intact.
+            submit(p);modal.Close();Reload();Show(current);
         },true));
         modal=new Window{Title=title,Owner=win,Width=800,Height=700,WindowStartupLocation=WindowStartupLocation.CenterOwner,
           Background=Brushes.White,FontFamily=new FontFamily("Segoe UI"),Foreground=Navy,Resources=win.Resources};
@@ -142,7 +142,7 @@ partial class ReceptionApp {
             var p=new Dictionary<string,object>();foreach(var kv in values)p[kv.Key]=kv.Value.Text;p["available"]=available.IsChecked==true;
             // The id is added only when editing, which is how the save call tells an update from a
             // new dossier.
-            if(d!=null)p["id"]=Get(d,"id");Call("dossier/save",p);modal.Close();Reload();},true));
+            if(d!=null)p["id"]=Get(d,"id");Call("dossier/save",p);modal.Close();Reload();Show(current);},true));
         modal=new Window{Title="Dossier d’arrivage",Owner=win,Width=800,Height=800,WindowStartupLocation=WindowStartupLocation.CenterOwner,Background=Brushes.White,Resources=win.Resources};
         modal.Content=new ScrollViewer{Content=new Border{Padding=new Thickness(25),Child=body}}; modal.ShowDialog();
     }
