@@ -163,8 +163,12 @@ def import_load(db, p):
         import openpyxl
         sheets = {ws.title: [list(r) for r in ws.iter_rows(values_only=True)] for ws in openpyxl.load_workbook(path, data_only=True).worksheets}
     else:
-        with open(path, encoding="utf-8-sig", newline="") as f:
-            data = f.read()
+        with open(path, "rb") as f:
+            raw = f.read()
+        try:
+            data = raw.decode("utf-8-sig")
+        except UnicodeDecodeError:  # Excel « CSV (séparateur : point-virgule) » writes Windows-1252
+            data = raw.decode("cp1252")
         first = data.split("\n", 1)[0]
         sheets = {os.path.basename(path): list(csv.reader(io.StringIO(data), delimiter=";" if first.count(";") >= first.count(",") else ","))}
     key = sha256_file(path)

@@ -98,18 +98,23 @@ def watch(db, kind, path, enabled, source=None, fmt=None):
 
 @periodic
 def reread(db):
-    """Each enabled watched export is checked every 5 minutes and read again when it changed; failures push the next attempt back."""
+    """Each enabled watched export is checked every 5 minutes and read again when it changed; a failing file (unreadable, or a line refused)
+    is left unread, counts a failure and pushes its next attempt back, without holding up the other watches."""
     for w in rows(db, "SELECT * FROM file_watches WHERE enabled=1 AND COALESCE(next_attempt, '')<=?", (now(),)):
         key, t = (w["kind"], w["path"]), datetime.datetime.now()
+        db.execute("SAVEPOINT watch")
         try:
             h = sha256_file(w["path"])
             events = read(w["path"], w["format"] or fmt_of(w["path"])) if h != w["sha256"] else None
+            n = None if events is None else store(db, events, w["source"]) if w["kind"] == "tracking" else ingest(db, w["path"], w["source"], events)
         except (OSError, Refus):
+            db.execute("ROLLBACK TO watch")
             db.execute("UPDATE file_watches SET failures=failures+1, last_checked=?, next_attempt=? WHERE kind=? AND path=?",
                        (now(), (t + datetime.timedelta(seconds=300 * 2 ** min(w["failures"] + 1, 6))).isoformat(timespec="seconds")) + key)
             continue
+        finally:
+            db.execute("RELEASE watch")
         if events is not None:
-            n = store(db, events, w["source"]) if w["kind"] == "tracking" else ingest(db, w["path"], w["source"], events)
             audit(db, w["kind"] + "/relecture", "Relecture de %s : %s nouvelle(s) ligne(s)" % (w["path"], n))
         db.execute("UPDATE file_watches SET sha256=?, failures=0, last_checked=?, last_success=?, next_attempt=? WHERE kind=? AND path=?",
                    (h, now(), now(), (t + datetime.timedelta(seconds=300)).isoformat(timespec="seconds")) + key)

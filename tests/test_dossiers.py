@@ -58,7 +58,7 @@ def test_abc_coverage_and_shared_need(engine):
 
 def test_import_csv_xlsx_preview_commit_undo(engine, tmp_path):
     engine("dossier/save", FORM)
-    (tmp_path / "a.csv").write_text("\ufeffRéférence,Fournisseur,Unités\nTC-1,Beta,5\n,Sans,1\nTC-2,Gamma,x\n", encoding="utf-8")
+    (tmp_path / "a.csv").write_text("Référence,Fournisseur,Unités\nTC-1,Beta,5\n,Sans,1\nTC-2,Gamma,x\n", encoding="cp1252")  # as Excel saves it
     wb = openpyxl.Workbook()
     wb.active.title = "Arrivages"
     for r in (["Référence", "Flux", "Date prévue"], ["TC-1", "Aérien", "2025-04-01"], ["TC-7", "Maritime", None]):

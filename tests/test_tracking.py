@@ -71,6 +71,11 @@ def test_drafts_and_review(engine, tmp_path):
 
 def test_maritime_ingest_watch_accept(engine, tmp_path):
     linked(engine, tmp_path)
+    bad = tmp_path / "bad.csv"  # watched first: its refused line must not hold up the other watch
+    bad.write_text("ref;event;event_date;eta\n", encoding="utf-8")
+    engine("maritime/ingest", {"path": str(bad), "source": "Port"})
+    engine("maritime/watch", {"path": str(bad), "enabled": True})
+    bad.write_text("ref;event;event_date;eta\nD1;Départ;13/03/2025;\n", encoding="utf-8")
     f = tmp_path / "exp.csv"
     f.write_text("ref;event;event_date;eta\nD1;Départ;2025-02-01;2025-03-12\n", encoding="utf-8")
     engine("maritime/ingest", {"path": str(f), "source": "Port"})
@@ -81,6 +86,6 @@ def test_maritime_ingest_watch_accept(engine, tmp_path):
     f.write_text("ref;event;event_date;eta\nD1;Départ;2025-02-01;2025-03-12\nD1;Arrivée;2025-03-13;2025-03-13\n", encoding="utf-8")
     sql(engine, "UPDATE file_watches SET next_attempt=''")
     m = engine.state()["maritime"]
-    assert len(m["updates"]) == 2 and m["watches"][0]["last_checked"] and m["watches"][0]["source"] == "Port"
+    assert len(m["updates"]) == 2 and m["watches"][1]["last_checked"] and m["watches"][1]["source"] == "Port"
     engine("maritime/accept", {"id": u[0]["id"]})
     assert engine.state()["dossiers"][0]["eta"] == "2025-03-12"
