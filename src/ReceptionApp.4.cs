@@ -13,9 +13,9 @@ partial class ReceptionApp{
     /// Splits the given year's finance rows into two 12-slot monthly totals, one for "Moyens
     /// humains" and one for every other category. The month is taken from the text after the last
     /// '-' in period, and rows whose month does not parse or falls outside 1–12 are skipped. The
-    /// year filter is a plain prefix match on period.
+    /// year filter is a plain prefix match on period, without the Budget rows.
     /// </summary>
-    Tuple<double[],double[]> MonthlyFinance(int year){var humanCosts=new double[12];var otherCosts=new double[12];foreach(object r in Rows("finance").Where(x=>S(G(x,"period")).StartsWith(year.ToString()))){int m;if(!int.TryParse(S(G(r,"period")).Split('-').Last(),out m)||m<1||m>12)continue;if(S(G(r,"category"))=="Moyens humains")humanCosts[m-1]+=N(G(r,"amount"));else otherCosts[m-1]+=N(G(r,"amount"));}return Tuple.Create(humanCosts,otherCosts);}
+    Tuple<double[],double[]> MonthlyFinance(int year){var humanCosts=new double[12];var otherCosts=new double[12];foreach(object r in Rows("finance").Where(new YearEntryFilter{year=year}.IsYearEntry)){int m;if(!int.TryParse(S(G(r,"period")).Split('-').Last(),out m)||m<1||m>12)continue;if(S(G(r,"category"))=="Moyens humains")humanCosts[m-1]+=N(G(r,"amount"));else otherCosts[m-1]+=N(G(r,"amount"));}return Tuple.Create(humanCosts,otherCosts);}
     /// <summary>
     /// Bars are stacked, so the scale max is the largest per-index sum of both series, floored at 1
     /// so empty or all-zero data never divides by zero. Plot height is 156 px above the baseline at
