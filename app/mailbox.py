@@ -26,7 +26,10 @@ def parse(raw):
 
 def body(m, kinds=("plain", "html")):
     part = m.get_body(kinds)
-    return part.get_content() if part else None
+    try:
+        return part.get_content() if part else None
+    except LookupError:  # unknown charset: read it as UTF-8 rather than stall the mailbox or folder on this message
+        return part.get_payload(decode=True).decode("utf-8", "replace")
 
 
 # Accounts
@@ -52,7 +55,8 @@ def configure(db, p, ctx):
         ident = db.execute("INSERT INTO mail_accounts(%s) VALUES(%s)" % (", ".join(f), ", ".join("?" * len(f))), tuple(f.values())).lastrowid
     if secret:
         db.execute("UPDATE mail_accounts SET secret=? WHERE id=?", (protect(secret), ident))
-    ctx["detail"] = "Boîte %s (%s) : %s ; autorisation : %s%s" % (ident, f["address"], f["status"], f.get("evidence") or "non précisée",
+    evidence = db.execute("SELECT evidence FROM mail_accounts WHERE id=?", (ident,)).fetchone()[0]
+    ctx["detail"] = "Boîte %s (%s) : %s ; autorisation : %s%s" % (ident, f["address"], f["status"], evidence or "non précisée",
                                                                " ; secret remplacé" if secret else "")
     return {"id": ident}
 

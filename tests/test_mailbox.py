@@ -26,9 +26,10 @@ def box(engine, tmp_path):
 def test_configure_read_and_link(box):
     e, folder, ids = box
     (folder / "a.eml").write_text(MAIL)
+    (folder / "0.eml").write_bytes(b"From: x@y.example\nContent-Type: text/plain; charset=unknown-8bit\n\nh\xe9\n")  # an unknown charset stalls nothing
     account = e.state()["mailbox"]["accounts"][0]
     e("mailbox/configure", dict(account, authorized=True, enabled=True))  # editing without a password keeps the stored one
-    assert "1 message(s)" in e("mailbox/read", {})["status"]
+    assert "2 message(s)" in e("mailbox/read", {})["status"]
     assert "skipped" in e("mailbox/read", {})
     msg = e.state()["mailbox"]["messages"][0]
     assert (msg["dossier_ref"], msg["classification"], len(msg["sha256"])) == ("ARR-001", "Dossier proposé", 64)
