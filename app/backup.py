@@ -77,9 +77,9 @@ def checked(data):
         if not ok:
             raise Refus("La base de la sauvegarde est illisible.")
         return tmp
-    except (zipfile.BadZipFile, sqlite3.DatabaseError):
-        shutil.rmtree(tmp)
-        raise Refus("Sauvegarde illisible.")
+    except (zipfile.BadZipFile, sqlite3.DatabaseError, Refus) as e:
+        shutil.rmtree(tmp)  # no extracted (decrypted) copy left behind
+        raise e if isinstance(e, Refus) else Refus("Sauvegarde illisible.")
 
 
 def replace(db, folder, clear=False):
@@ -93,9 +93,11 @@ def replace(db, folder, clear=False):
     reseal = clear and encrypted(db)
     if reseal:
         document_key(db, renew=True)
+    if not os.path.isdir(new):  # a SQLite copy alone (or no document): the documents in place stay
+        return
     for name in os.listdir(docs):
         os.remove(os.path.join(docs, name))
-    for name in os.listdir(new) if os.path.isdir(new) else []:
+    for name in os.listdir(new):
         with open(os.path.join(new, name), "rb") as f, open(os.path.join(docs, name), "wb") as out:
             out.write(seal(db, f.read()) if reseal else f.read())
 
@@ -184,7 +186,7 @@ def restore_secure(db, path, phrase):
         replace(db, folder, clear=True)
     finally:
         shutil.rmtree(folder)
-    for sql in ("UPDATE mail_accounts SET enabled=0", "UPDATE api_connections SET enabled=0", "UPDATE mail_drafts SET status='Brouillon' WHERE status='Validé'"):
+    for sql in ("UPDATE mail_accounts SET enabled=0, status='Inactive'", "UPDATE api_connections SET enabled=0", "UPDATE mail_drafts SET status='Brouillon' WHERE status='Validé'"):
         db.execute(sql)
     for key in ("daily_folder", "daily_phrase"):
         db.execute("DELETE FROM meta WHERE key=?", (key,))

@@ -19,7 +19,8 @@ def profile_dir():
 
 
 def user():
-    return os.environ.get("RC360_USER") or os.environ.get("USERNAME") or os.environ.get("USER") or "utilisateur"
+    e = os.environ  # without RC360_USER (the recovery tool), the DOMAIN\user form that the shell sends
+    return e.get("RC360_USER") or ("%s\\%s" % (e["USERDOMAIN"], e["USERNAME"]) if e.get("USERDOMAIN") and e.get("USERNAME") else e.get("USERNAME") or e.get("USER") or "utilisateur")
 
 
 def connect():
@@ -199,7 +200,7 @@ def estimate(db, d, s=None):
     model = cal(db) if cal else None
     if model:
         phases = {ph: round(h * num(model.get(ph), 1), 2) for ph, h in phases.items()}
-    return {"hours": round(sum(phases.values()), 2), "confidence": 0.75 if model else 0.6, "phases": phases}
+    return {"hours": round(sum(phases.values()), 2), "confidence": "Estimation du modèle local activé" if model else "Estimation par les règles initiales, non calibrées", "phases": phases}
 
 
 def dossiers(db):

@@ -94,7 +94,7 @@ def record(sheet, n, cells, cols, heads, errors):
                 v = float(v.replace(",", ".").replace(" ", "").replace("\u00a0", ""))
             except ValueError:
                 issues.append("%s : valeur non numérique (%s)" % (heads[i], v.strip()))
-        r[f] = v.strip() if isinstance(v, str) else v
+        r[f] = v.strip() if isinstance(v, str) else v if v is None or isinstance(v, (int, float)) else text(v)  # times, durations: as text
     if not text(r["ref"]):
         issues.append("Référence manquante")
     r["mode"] = mode_of(r["mode"], sheet, r["ref"]) or text(r["mode"])

@@ -247,8 +247,11 @@ def examine(db, w, raw):
         return "À vérifier", reason
     import tracking
     eta = " ".join(x for x in etas[0] if x)
-    tracking.observe(db, w["link"], "ETA", "Notification e-mail", sent.isoformat() if sent else now(), eta, "Notification e-mail " + sender,
-                     {"port": w["destination"], "note": "%s — ETA %s" % (m["subject"] or "", eta)}, str(m["message-id"] or "") or None)
+    try:
+        tracking.observe(db, w["link"], "ETA", "Notification e-mail", sent.isoformat() if sent else now(), eta, "Notification e-mail " + sender,
+                         {"port": w["destination"], "note": "%s — ETA %s" % (m["subject"] or "", eta)}, str(m["message-id"] or "") or None)
+    except Refus as e:  # an impossible date waits for a person, like any other message
+        return "À vérifier", str(e)
     return "Observation proposée", "ETA %s proposée pour %s" % (eta, w["reference"])
 
 

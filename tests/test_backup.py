@@ -27,6 +27,7 @@ def test_plain_package_and_sqlite_restore_with_safety_copy(engine, tmp_path):
     engine("dossier/save", {"ref": "TC-3", "eta": "2025-03-12", "available": False})
     engine("restore/path", {"path": str(tmp_path / "b.sqlite")})
     assert [x["ref"] for x in engine.state()["dossiers"]] == ["TC-1"]
+    assert open(engine("document/path", {"id": s["documents"][0]["id"]})["path"], "rb").read() == b"bon de livraison"  # a SQLite copy keeps the documents
     assert len(os.listdir(engine.profile / "safety")) == 2
 
 

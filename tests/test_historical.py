@@ -14,8 +14,8 @@ def book(path):
     ws.append(["MSCU1234567", "Maritime", "B2", "10,5", D(2023, 12, 1), D(2023, 12, 4), D(2023, 12, 11), "reprise"])  # Fri→Mon 1, Mon→Mon 5
     ws.append(["123-45678901", "AÉRIEN", "B3", "#REF!", None, D(2023, 12, 6), None, ""])
     ws2 = wb.create_sheet("2024")
-    ws2.append(["TC/LTA", "Flux", "Volume m3", "Dépotage", "Réception"])
-    ws2.append(["CMAU7654321", "MER", 12, "08/01/2024", D(2024, 1, 15)])
+    ws2.append(["TC/LTA", "Flux", "Volume m3", "Dépotage", "Réception", "Pointage"])
+    ws2.append(["CMAU7654321", "MER", 12, "08/01/2024", D(2024, 1, 15), datetime.time(8, 30)])
     ws2.append(["CMAU0000001", "MER", 8, None, D(2024, 1, 9)])
     wb.create_sheet("Notes").append(["Texte libre"])
     wb.save(path)
@@ -44,7 +44,7 @@ def test_import_keeps_every_row_anomalies_and_the_original(engine, tmp_path):
                    ("2023!5", "123-45678901", "AERIEN", "#REF!", "2023-12-06", 2023, None, None),
                    ("2024!2", "CMAU7654321", "MARITIME", 12, "2024-01-08", 2024, None, 5),
                    ("2024!3", "CMAU0000001", "MARITIME", 8, None, None, None, None)]
-    assert "#REF!" in h["rows"][2]["issues"] and h["rows"][0]["issues"] == ""
+    assert "#REF!" in h["rows"][2]["issues"] and h["rows"][0]["issues"] == "" and h["rows"][3]["counted"] == "08:30:00"
     assert h["books"][0]["name"] == "BDD RECEPTION reflex.xlsx" and '"anomaly_rows": 2' in h["books"][0]["summary"]
     sha = hashlib.sha256(open(path, "rb").read()).hexdigest()
     assert os.path.exists(engine.profile / "documents" / ("%s_BDD RECEPTION reflex.xlsx" % sha[:16]))
