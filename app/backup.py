@@ -163,8 +163,9 @@ def open_archive(path, phrase):
 
 def write_archive(db, path, phrase):
     salt = os.urandom(16)
+    data = MAGIC + salt + phrase_key(phrase, salt).encrypt(package(db, clear=True))  # a refused phrase leaves the file untouched
     with open(path, "wb") as f:
-        f.write(MAGIC + salt + phrase_key(phrase, salt).encrypt(package(db, clear=True)))
+        f.write(data)
     shutil.rmtree(checked(open_archive(path, phrase)))
 
 

@@ -41,7 +41,7 @@ def test_protected_profile_documents_archive_and_restore(engine, tmp_path):
     assert e("document/path", {"id": i, "path": str(tmp_path / "copie.txt")})["path"] == str(tmp_path / "copie.txt")
     assert (tmp_path / "copie.txt").read_bytes() == b"facture confidentielle"
     archive = str(tmp_path / "a.rc360")
-    assert "20 caractères" in e.refused("profile/backup-secure", {"path": archive, "phrase": "courte", "daily": False})
+    assert "20 caractères" in e.refused("profile/backup-secure", {"path": archive, "phrase": "courte", "daily": False}) and not os.path.exists(archive)
     e("mailbox/configure", BOX)
     e("profile/backup-secure", {"path": archive, "phrase": PHRASE, "daily": True})
     e.state()
