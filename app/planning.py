@@ -192,14 +192,23 @@ def schedule_save(db, p):
     put(db, (p.get("dossier"), on, text(p.get("phase")) or "Dépotage", start, end, num(p.get("operators"), 4), team, dock, ";".join(split(p.get("equipment")))), bid)
 
 
+def day_detail(db, ctx, on):
+    """The audit names each dossier planned that day (the dossier's Historique, an import lot's undo)."""
+    ctx["detail"] = "".join("id=%s " % r[0] for r in db.execute("SELECT DISTINCT dossier FROM plan_blocks WHERE day=?", (on,))) + "jour=" + on
+
+
 @action("schedule/propose")
-def schedule_propose(db, p):
-    return {"count": plan(db, day(p.get("day")), dossiers(db))}
+def schedule_propose(db, p, ctx):
+    on = day(p.get("day"))
+    n = plan(db, on, dossiers(db))
+    day_detail(db, ctx, on)
+    return {"count": n}
 
 
 @action("schedule/validate", "resp")
-def schedule_validate(db, p):
+def schedule_validate(db, p, ctx):
     db.execute("UPDATE plan_blocks SET status='Validé' WHERE day=?", (day(p.get("day")),))
+    day_detail(db, ctx, day(p.get("day")))
 
 
 @action("resource/save")
@@ -223,12 +232,14 @@ def optimizer_compare(db, p):
 
 
 @action("plan/apply")
-def plan_apply(db, p):
+def plan_apply(db, p, ctx):
     last = db.execute("SELECT hash FROM audit ORDER BY id DESC LIMIT 1").fetchone()
     if text(p.get("snapshot")) != (last["hash"] if last else ""):
         raise Refus("Les données ont changé depuis la comparaison : relancez « Comparer les programmes ».")
     ds = dossiers(db)
-    return {"count": plan(db, day(p.get("day")), [d for r in split(p.get("completed")) for d in ds if d["ref"] == r], num(p.get("start_minutes")) / 60)}
+    n = plan(db, day(p.get("day")), [d for r in split(p.get("completed")) for d in ds if d["ref"] == r], num(p.get("start_minutes")) / 60)
+    day_detail(db, ctx, day(p.get("day")))
+    return {"count": n}
 
 
 @action("forecast", "read")
