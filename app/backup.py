@@ -2,20 +2,9 @@
 import base64, datetime, io, os, shutil, sqlite3, tempfile, zipfile
 from cryptography.fernet import Fernet, InvalidToken
 from cryptography.hazmat.primitives.kdf.scrypt import Scrypt
-from core import action, periodic, Refus, audit, protect, unprotect, profile_dir, schema, yes, text
+from core import action, periodic, Refus, audit, meta, encrypted, protect, unprotect, profile_dir, schema, yes, text
 
 MAGIC = b"RC360-REPRISE-1\n"
-
-
-def encrypted(db):
-    return db.execute("SELECT value FROM meta WHERE key='encrypted'").fetchone()[0] == "1"
-
-
-def meta(db, key, value=None):
-    if value is not None:
-        db.execute("INSERT OR REPLACE INTO meta(key, value) VALUES(?, ?)", (key, value))
-    row = db.execute("SELECT value FROM meta WHERE key=?", (key,)).fetchone()
-    return row[0] if row else None
 
 
 # Documents of a protected profile: encrypted with a key protected for the Windows account.

@@ -1,15 +1,11 @@
 """Official carrier APIs (DCSA events collection) read into tracking observations, and the public AIS positions of Fintraffic."""
 import datetime, gzip, json, urllib.error, urllib.parse, urllib.request
-from core import action, state_part, periodic, Refus, num, day, yes, text, rows, audit, settings, protect, unprotect, now
+from core import action, state_part, periodic, Refus, num, day, yes, text, rows, audit, settings, protect, unprotect, now, later
 
 CARRIERS = ("CMA CGM", "Maersk", "MSC")
 HEADERS = ("KeyId", "Consumer-Key", "Authorization")
 AIS_SCOPE = "Positions AIS publiques de Fintraffic (Digitraffic) : navires des eaux finlandaises et de la Baltique proche ; aucun lien avec un dossier."
 AIS_ATTRIBUTION = "Source : Fintraffic / digitraffic.fi, licence CC 4.0 BY."
-
-
-def later(seconds):
-    return (datetime.datetime.now() + datetime.timedelta(seconds=seconds)).isoformat(timespec="seconds")
 
 
 @action("api/configure", "resp")

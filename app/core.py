@@ -1,5 +1,5 @@
 """Engine core: profile, database, roles, audit, settings, estimates, secrets, the registries of actions and of state parts."""
-import base64, datetime, hashlib, json, os, sqlite3, sys
+import base64, datetime, hashlib, json, os, sqlite3, sys, unicodedata
 
 APP = os.path.dirname(os.path.abspath(__file__))
 ROOT = os.path.dirname(APP)
@@ -28,12 +28,24 @@ def connect():
     db = sqlite3.connect(path)
     db.row_factory = sqlite3.Row
     schema(db)
-    if db.execute("SELECT COUNT(*) FROM meta WHERE key='encrypted'").fetchone()[0] == 0:
-        db.execute("INSERT INTO meta(key, value) VALUES('encrypted', ?)", ("1" if os.environ.get("RC360_PROTECTED") == "1" else "0",))
+    if meta(db, "encrypted") is None:
+        meta(db, "encrypted", "1" if os.environ.get("RC360_PROTECTED") == "1" else "0")
     if db.execute("SELECT COUNT(*) FROM users").fetchone()[0] == 0:
         db.execute("INSERT INTO users(name, role, enabled) VALUES(?, 'Administrateur', 1)", (user(),))
     db.commit()
     return db
+
+
+def meta(db, key, value=None):
+    if value is not None:
+        db.execute("INSERT OR REPLACE INTO meta(key, value) VALUES(?, ?)", (key, value))
+    row = db.execute("SELECT value FROM meta WHERE key=?", (key,)).fetchone()
+    return row[0] if row else None
+
+
+def encrypted(db):
+    """A protected profile (created with RC360_PROTECTED=1)."""
+    return meta(db, "encrypted") == "1"
 
 
 def schema(db):
@@ -77,10 +89,20 @@ def now():
     return datetime.datetime.now().isoformat(timespec="seconds")
 
 
-def audit(db, name, detail=""):
+def later(seconds):
+    """The time, as now() gives it, in `seconds` (next attempts and back-offs)."""
+    return (datetime.datetime.now() + datetime.timedelta(seconds=seconds)).isoformat(timespec="seconds")
+
+
+def snapshot(db):
+    """The newest audit hash: it identifies the data, since every write adds an audit row."""
     last = db.execute("SELECT hash FROM audit ORDER BY id DESC LIMIT 1").fetchone()
+    return last["hash"] if last else ""
+
+
+def audit(db, name, detail=""):
     ts, actor = now(), user()
-    digest = hashlib.sha256("|".join([last["hash"] if last else "", ts, name, actor, detail]).encode("utf-8")).hexdigest()
+    digest = hashlib.sha256("|".join([snapshot(db), ts, name, actor, detail]).encode("utf-8")).hexdigest()
     db.execute("INSERT INTO audit(ts, action, actor, detail, hash) VALUES(?,?,?,?,?)", (ts, name, actor, detail, digest))
 
 
@@ -99,6 +121,16 @@ def call(db, name, payload):
     if write:
         audit(db, name, ctx["detail"] or ("id=%s " % payload["dossier"] if payload.get("dossier") not in (None, "") else "") + json.dumps({k: v for k, v in payload.items() if k not in SECRET_KEYS}, ensure_ascii=False, default=str)[:500])
     return result
+
+
+def fold(t):
+    """Text without accents, in lower case, to compare headers."""
+    return unicodedata.normalize("NFKD", text(t)).encode("ascii", "ignore").decode().lower()
+
+
+def working_days(a, b, holidays=()):
+    """Days after a up to b (dates), Monday to Friday, less the holidays (yyyy-MM-dd)."""
+    return sum(1 for i in range(1, (b - a).days + 1) if (a + datetime.timedelta(i)).weekday() < 5 and (a + datetime.timedelta(i)).isoformat() not in holidays)
 
 
 # Values as the shell sends them: text with a comma or a point, dates yyyy-MM-dd, OUI/NON.
@@ -194,21 +226,26 @@ def initial_phases(d, s):
     return out
 
 
-def estimate(db, d, s=None):
-    phases = initial_phases(d, s or settings(db))
+def calibration(db):
     cal = HOOKS.get("calibration")
-    model = cal(db) if cal else None
+    return cal(db) if cal else None
+
+
+def estimate(db, d, s=None, model=False):
+    """model: the active calibration when the caller has it already (False: read it here)."""
+    phases = initial_phases(d, s or settings(db))
+    model = calibration(db) if model is False else model
     if model:
         phases = {ph: round(h * num(model.get(ph), 1), 2) for ph, h in phases.items()}
     return {"hours": round(sum(phases.values()), 2), "confidence": "Estimation du modèle local activé" if model else "Estimation par les règles initiales, non calibrées", "phases": phases}
 
 
 def dossiers(db):
-    s = settings(db)
+    s, model = settings(db), calibration(db)
     out = rows(db, "SELECT * FROM dossiers ORDER BY COALESCE(eta, '9999'), id")
     for d in out:
         d["available"] = bool(d["available"])
-        d["estimate"] = estimate(db, d, s)
+        d["estimate"] = estimate(db, d, s, model)
     return out
 
 
@@ -288,8 +325,7 @@ def state(db, p):
     out = empty_state()
     out.update(dossiers=dossiers(db), settings=settings(db), allowed=allowed(db),
                audit=rows(db, "SELECT ts, action, actor, detail, hash FROM audit ORDER BY id DESC"),
-               profile={"encrypted": db.execute("SELECT value FROM meta WHERE key='encrypted'").fetchone()[0] == "1"})
-    out["snapshot"] = out["audit"][0]["hash"] if out["audit"] else ""
+               profile={"encrypted": encrypted(db)}, snapshot=snapshot(db))
     for part in STATE:
         part(db, out)
     return out

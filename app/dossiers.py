@@ -1,7 +1,7 @@
 """Dossiers: arrivals, content, transport events, documents, directory, CSV export, ABC and priorities, CSV/Excel import lots."""
-import csv, io, json, os, unicodedata
+import csv, io, json, os
 import backup
-from core import action, state_part, Refus, num, day, yes, text, rows, dossiers, sha256_file, profile_dir, now
+from core import action, state_part, Refus, num, day, yes, text, rows, dossiers, sha256_file, profile_dir, now, fold
 
 FIELDS = ("ref", "supplier", "mode", "eta", "available", "status", "bex", "orders", "units", "volume", "complexity", "free_until")
 HEAD = ("Référence", "Fournisseur", "Mode", "Date prévue", "Disponible", "Statut", "BEX", "Commandes", "Unités", "Volume", "Conditionnement", "Fin de franchise")
@@ -180,7 +180,7 @@ def import_load(db, p):
 def import_headers(db, p):
     headers, mapping = [text(c) for c in LOADED[p["key"]][1][p["sheet"]][int(p["header"]) - 1]], {}
     for j, h in enumerate(headers):
-        h = unicodedata.normalize("NFKD", h.lower()).encode("ascii", "ignore").decode()
+        h = fold(h)
         f = next((f for f, words in WORDS.items() if f not in mapping and any(w in h for w in words)), None)
         if f:
             mapping[f] = j

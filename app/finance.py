@@ -1,6 +1,6 @@
 """Staff and reinforcement scenarios, fee grids and their assessments, financial amounts, projection and period reports."""
 import datetime, json, math, re
-from core import action, state_part, Refus, num, day, yes, text, rows, settings, estimate, now
+from core import action, state_part, Refus, num, day, yes, text, rows, settings, estimate, now, working_days
 
 D = datetime.date
 KINDS = ("Réalisé", "Prévision", "Budget")
@@ -104,7 +104,7 @@ def billable(g, start, end):
     """Days after start (excluded) up to end, in calendar or working days (weekends and holidays out), less the free days."""
     hol, worked = (g["holidays"] or "").split(";"), (g["calendar"] or "").lower().startswith("ouvr")
     a, b = D.fromisoformat(start), D.fromisoformat(end)
-    n = sum(1 for i in range(1, (b - a).days + 1) if not worked or ((a + datetime.timedelta(i)).weekday() < 5 and (a + datetime.timedelta(i)).isoformat() not in hol))
+    n = working_days(a, b, hol) if worked else max(0, (b - a).days)
     return max(0.0, n - num(g["free_days"]))
 
 

@@ -1,7 +1,8 @@
 """Historical reception workbook (BDD RECEPTION): analysis, import of every row with its anomalies kept, state.historical."""
-import datetime, json, os, re, unicodedata
+import datetime, json, os, re
 import dossiers
-from core import action, state_part, Refus, text, rows, now, profile_dir
+import core
+from core import action, state_part, Refus, text, rows, now, profile_dir, fold
 
 FIELDS = {"ref": "tc lta|tc|lta|tc ou lta|conteneur|reference|ref", "mode": "type|mode|flux|transport|type flux", "complexity": "complexite|palettisation",
           "order_ref": "commande|commandes|cde|po", "supplier": "fournisseur|fournisseurs", "bex": "bex", "volume": "volume|vol m3", "weight": "poids|poids brut",
@@ -20,7 +21,7 @@ RULE = ("Chaque ligne de chaque feuille est conservée séparément (référence
 
 
 def tokens(h):
-    t = unicodedata.normalize("NFKD", text(h)).encode("ascii", "ignore").decode().lower()
+    t = fold(h)
     return [w for w in re.findall(r"[a-z0-9]+", t) if w not in STOP]
 
 
@@ -59,8 +60,7 @@ def working_days(a, b):
     if not a or not b:
         return None
     a, b = datetime.date.fromisoformat(a), datetime.date.fromisoformat(b)
-    lo, hi = min(a, b), max(a, b)
-    n = sum(1 for i in range(1, (hi - lo).days + 1) if (lo + datetime.timedelta(i)).weekday() < 5)
+    n = core.working_days(min(a, b), max(a, b))
     return n if b >= a else -n
 
 

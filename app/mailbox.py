@@ -1,13 +1,13 @@
 """Professional mailbox (IMAP and SMTP over TLS: reading, linking, drafts approved then sent) and local e-mail notification folders."""
-import datetime, email, email.policy, email.utils, glob, hashlib, imaplib, os, re, smtplib, ssl
+import email, email.policy, email.utils, glob, hashlib, imaplib, os, re, smtplib, ssl
 from email.message import EmailMessage
-from core import action, state_part, periodic, Refus, num, day, yes, text, rows, audit, profile_dir, protect, unprotect, now, user
+from core import action, state_part, periodic, Refus, num, day, yes, text, rows, audit, profile_dir, protect, unprotect, now, later, user
 
 CADENCE = 300  # seconds between two reads of an account or a folder; doubled after each error, up to 32 times
 
 
-def later(failures=0):
-    return (datetime.datetime.now() + datetime.timedelta(seconds=CADENCE * 2 ** min(failures, 5))).isoformat(timespec="seconds")
+def backoff(failures=0):
+    return later(CADENCE * 2 ** min(failures, 5))
 
 
 def keep(db, raw, kind):
@@ -86,7 +86,7 @@ def read(db, p, ctx):
             imap.logout()
     except Exception as e:
         status = "Erreur : %s" % e
-        db.execute("UPDATE mail_accounts SET status=?, failures=failures+1, next_read=? WHERE id=?", (status, later(a["failures"] + 1), a["id"]))
+        db.execute("UPDATE mail_accounts SET status=?, failures=failures+1, next_read=? WHERE id=?", (status, backoff(a["failures"] + 1), a["id"]))
         ctx["detail"] = "Boîte %s (%s) : %s" % (a["id"], a["address"], status)
         return {"status": "Lecture impossible de %s : %s" % (a["address"], e)}
     refs = sorted(rows(db, "SELECT id, ref FROM dossiers WHERE COALESCE(ref, '')<>''"), key=lambda d: -len(d["ref"]))
@@ -102,7 +102,7 @@ def read(db, p, ctx):
             found.append("id=%s message=%s proposé pour %s" % (d["id"], mid, d["ref"]))
     status = "%s : %d message(s) lu(s), %d dossier(s) proposé(s)." % (a["address"], len(got), len(found))
     db.execute("UPDATE mail_accounts SET status=?, failures=0, next_read=?, last_uid=? WHERE id=?",
-               ("Lue le " + now(), later(), max(uids, default=a["last_uid"]), a["id"]))
+               ("Lue le " + now(), backoff(), max(uids, default=a["last_uid"]), a["id"]))
     ctx["detail"] = " ; ".join([status] + found)
     return {"status": status}
 
@@ -272,10 +272,10 @@ def watch_read(db, w):
             seen.add(sha)
             n += 1
         status = "%d message(s) examiné(s)" % n
-        db.execute("UPDATE notif_watches SET status=?, last_success=?, failures=0, next_attempt=? WHERE id=?", (status, now(), later(), w["id"]))
+        db.execute("UPDATE notif_watches SET status=?, last_success=?, failures=0, next_attempt=? WHERE id=?", (status, now(), backoff(), w["id"]))
     except OSError as e:
         status = "Erreur : %s" % e
-        db.execute("UPDATE notif_watches SET status=?, failures=failures+1, next_attempt=? WHERE id=?", (status, later(w["failures"] + 1), w["id"]))
+        db.execute("UPDATE notif_watches SET status=?, failures=failures+1, next_attempt=? WHERE id=?", (status, backoff(w["failures"] + 1), w["id"]))
     return "%s : %s" % (w["reference"], status)
 
 

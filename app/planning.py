@@ -1,6 +1,6 @@
 """Planning: blocks of the day, resources and dossier constraints, proposals, validation, programme comparison, load forecast, backlog."""
 import datetime, json
-from core import action, state_part, Refus, num, day, yes, text, rows, settings, dossiers, PHASES
+from core import action, state_part, Refus, num, day, yes, text, rows, settings, dossiers, snapshot, PHASES
 
 
 def split(v):
@@ -233,8 +233,7 @@ def optimizer_compare(db, p):
 
 @action("plan/apply")
 def plan_apply(db, p, ctx):
-    last = db.execute("SELECT hash FROM audit ORDER BY id DESC LIMIT 1").fetchone()
-    if text(p.get("snapshot")) != (last["hash"] if last else ""):
+    if text(p.get("snapshot")) != snapshot(db):
         raise Refus("Les données ont changé depuis la comparaison : relancez « Comparer les programmes ».")
     ds = dossiers(db)
     n = plan(db, day(p.get("day")), [d for r in split(p.get("completed")) for d in ds if d["ref"] == r], num(p.get("start_minutes")) / 60)

@@ -2,7 +2,7 @@
 import csv, datetime, io, json, os
 from email.message import EmailMessage
 from email.utils import formatdate
-from core import action, state_part, periodic, Refus, day, yes, text, rows, audit, settings, dossiers, sha256_file, profile_dir, now, user
+from core import action, state_part, periodic, Refus, day, yes, text, rows, audit, settings, dossiers, sha256_file, profile_dir, now, later, user
 
 CARRIERS = (("MSC", "https://www.msc.com", True), ("CMA CGM", "https://www.cma-cgm.com", True), ("Maersk", "https://www.maersk.com", True),
             ("Hapag-Lloyd", "https://www.hapag-lloyd.com", False), ("ONE", "https://www.one-line.com", False))
@@ -101,7 +101,7 @@ def reread(db):
     """Each enabled watched export is checked every 5 minutes and read again when it changed; a failing file (unreadable, or a line refused)
     is left unread, counts a failure and pushes its next attempt back, without holding up the other watches."""
     for w in rows(db, "SELECT * FROM file_watches WHERE enabled=1 AND COALESCE(next_attempt, '')<=?", (now(),)):
-        key, t = (w["kind"], w["path"]), datetime.datetime.now()
+        key = (w["kind"], w["path"])
         db.execute("SAVEPOINT watch")
         try:
             h = sha256_file(w["path"])
@@ -110,14 +110,14 @@ def reread(db):
         except (OSError, Refus):
             db.execute("ROLLBACK TO watch")
             db.execute("UPDATE file_watches SET failures=failures+1, last_checked=?, next_attempt=? WHERE kind=? AND path=?",
-                       (now(), (t + datetime.timedelta(seconds=300 * 2 ** min(w["failures"] + 1, 6))).isoformat(timespec="seconds")) + key)
+                       (now(), later(300 * 2 ** min(w["failures"] + 1, 6))) + key)
             continue
         finally:
             db.execute("RELEASE watch")
         if events is not None:
             audit(db, w["kind"] + "/relecture", "Relecture de %s : %s nouvelle(s) ligne(s)" % (w["path"], n))
         db.execute("UPDATE file_watches SET sha256=?, failures=0, last_checked=?, last_success=?, next_attempt=? WHERE kind=? AND path=?",
-                   (h, now(), now(), (t + datetime.timedelta(seconds=300)).isoformat(timespec="seconds")) + key)
+                   (h, now(), now(), later(300)) + key)
 
 
 MISSING = "Ressources manquantes : aucune équipe validée, capacité journalière paramétrée."
