@@ -298,22 +298,6 @@ def users_save(db, p):
     return users(db, p)
 
 
-def empty_state():
-    return {"ranked": [], "abc": {}, "content": [], "documents": [], "transport": [], "blocks": [], "finance": [], "providers": [], "imports": [],
-            "historical": {"rows": [], "books": [], "years": [], "count": 0},
-            "resources": {"items": [], "backlog": {ph: [0] * 365 for ph in PHASES}},
-            "tariffs": {"grids": [], "assessments": [], "expenses": []},
-            "learning": {"sessions": [], "runs": [], "models": []},
-            "tracking": {"carriers": [], "observations": [], "links": [], "alerts": [], "jobs": [], "watches": [], "reviews": []},
-            "maritime": {"watches": [], "updates": [], "communications": []},
-            "carrier_discovery": {"searches": [], "findings": [], "cost_requirements": []},
-            "mailbox": {"accounts": [], "proposals": [], "drafts": [], "messages": []},
-            "notifications": {"watches": [], "receipts": []},
-            "api_connectors": {"connections": [], "watches": []},
-            "ais": {"scope": "", "attribution": "", "control": {"enabled": False, "last_success": "", "next_attempt": ""}, "positions": []},
-            "exploitation": {"status": "Aucune lecture automatique active.", "monitoring": "Aucune surveillance active."}}
-
-
 @action("state", "read", write=False)
 def state(db, p):
     for job in PERIODIC:
@@ -322,7 +306,7 @@ def state(db, p):
             db.commit()
         except Exception:
             db.rollback()
-    out = empty_state()
+    out = {"exploitation": {"status": "Aucune lecture automatique active.", "monitoring": "Aucune surveillance active."}}  # the mailbox fills it when something runs
     out.update(dossiers=dossiers(db), settings=settings(db), allowed=allowed(db),
                audit=rows(db, "SELECT ts, action, actor, detail, hash FROM audit ORDER BY id DESC"),
                profile={"encrypted": encrypted(db)}, snapshot=snapshot(db))

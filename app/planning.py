@@ -249,7 +249,7 @@ def forecast(db, p):
 @state_part
 def planning_state(db, out):
     out["blocks"] = rows(db, 'SELECT id, day, start, "end", operators, dock, team, phase, status, equipment, dossier AS document_id FROM plan_blocks ORDER BY day, start')
-    out["resources"]["items"] = resources(db)
+    out["resources"] = {"items": resources(db)}
     cap = num(out["settings"]["daily_capacity"])
     days, _ = project(db, out["dossiers"], datetime.date.today() + datetime.timedelta(1), 365,
                       lambda on: cap if datetime.date.fromisoformat(on).weekday() < 5 else 0)
