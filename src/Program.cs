@@ -297,7 +297,8 @@ internal partial class ReceptionApp {
    // Saving through this dialog counts as authorization in itself, unlike the mailbox and
    // notification setups, which read an OUI answer from the form.
    p["authorized"]=true;
-   p["enabled"]=S(G(p,"enabled")).ToUpperInvariant()=="OUI";
+   // Converted on the first click only, so that a retry after a refusal keeps the choice.
+   p["enabled"]=G(p,"enabled") is bool enabled?enabled:S(G(p,"enabled")).ToUpperInvariant()=="OUI";
    try{
     app.Call("api/configure",p);
     modal.Close();

@@ -204,10 +204,12 @@ internal partial class ReceptionApp
                 Grid.SetColumn(card,i);scenarioGrid.Children.Add(card);scenarioGrid.RowDefinitions.Add(new RowDefinition());Grid.SetColumn(scenarioGrid,0);
                 if(i==1) result.Children.Add(scenarioGrid);
             }
+            // Gap between the permanent choice (id 0) and overtime (id 1), whichever card comes first.
+            double gap=scenarios.Where(x=>N(G(x,"id"))==0).Sum(x=>N(G(x,"extra")))-scenarios.Where(x=>N(G(x,"id"))==1).Sum(x=>N(G(x,"extra")));
             result.Children.Add(V(T("⟡ Arbitrage pré-calculé",12,Navy,true),
                 T(scenarios.Count>0 && N(G(scenarios[0],"id"))==0
-                    ? "Choix permanent. Cinq jours couvrent la charge, absorbent l’arriéré des dépotages en 12 mois et coûtent 400 € de plus que le temps supplémentaire."
-                    : "Heures supplémentaires. Blocage exogène ou urgence sans recrutement ; 5 670 € sont économisés par rapport au choix permanent.",11,Muted,true)));
+                    ? "Choix permanent. "+Dec(N(values["days"].Text))+" jours couvrent la charge, absorbent l’arriéré des dépotages en 12 mois et coûtent "+Money(gap)+" de plus que le temps supplémentaire."
+                    : "Heures supplémentaires. Blocage exogène ou urgence sans recrutement ; "+Money(gap)+" sont économisés par rapport au choix permanent.",11,Muted,true)));
             // The save call sends the same hypotheses as the simulation, plus a title and a note.
             // The note is filled only when the blocking box is checked.
             if(save){Call("reinforcement/save",D("hours",N(values["hours"].Text),"capacity",N(values["capacity"].Text),"people",N(values["people"].Text),

@@ -22,7 +22,7 @@ partial class ReceptionApp {
             "budget|Budget de référence (€)|"+S(Get(Settings,"budget"))},values);
         // Both cards save through the same endpoint with only their own fields, so each save sends
         // a partial set of settings.
-        page.Children.Add(Card(V(T("Hypothèses métier",15,Navy,true),f,B("Enregistrer",()=>Call("settings/save",Values(values)),true))));
+        page.Children.Add(Card(V(T("Hypothèses métier",15,Navy,true),f,B("Enregistrer",()=>{Call("settings/save",Values(values));Reload();Show("Paramètres");},true))));
         var zone=new Dictionary<string,TextBox>();
         Grid abc=Form(new[]{
             "abc_a|Seuil cumulé ABC A (%)|"+S(Get(Settings,"abc_a")),"abc_b|Seuil cumulé ABC B (%)|"+S(Get(Settings,"abc_b")),
@@ -30,7 +30,7 @@ partial class ReceptionApp {
             "target_units_per_hp|Objectif unités / h·p|"+S(Get(Settings,"target_units_per_hp")),
             "dock_count|Quais (paramètre)|"+S(Get(Settings,"dock_count")),
             "team_count|Équipes (paramètre)|"+S(Get(Settings,"team_count"))},zone);
-        page.Children.Add(Card(V(T("ABC et objectifs",15,Navy,true),abc,B("Enregistrer les seuils",()=>Call("settings/save",Values(zone)),true))));
+        page.Children.Add(Card(V(T("ABC et objectifs",15,Navy,true),abc,B("Enregistrer les seuils",()=>{Call("settings/save",Values(zone));Reload();Show("Paramètres");},true))));
         page.Children.Add(Card(V(T("Comptes Windows et rôles",15,Navy,true),B("Gérer les accès",()=>Accounts(),false))));
         var imports=Rows("imports");
         page.Children.Add(Card(V(T("Lots d’importation de dossiers",15,Navy,true),Table(new[]{"Fichier","Feuille","Date","Annulé"},new[]{"filename","sheet","ts","undone"},imports.Select(x=>(Dictionary<string,object>)x).ToList(),delegate(Dictionary<string,object> r){

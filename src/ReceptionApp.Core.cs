@@ -100,12 +100,12 @@ internal partial class ReceptionApp
    case "Prestataires":Providers();break;case "Journal d’audit":Audit();break;case "Suivi maritime":Transport("Maritime");break;case "Suivi aérien":Transport("Aérien");break;case "Stocks / WMS":Wms();break;case "Paramètres":SettingsPage();break;case "Apprentissage":LearningPage();break;}
  }
  static readonly string[] Menu={"Accueil","Arrivages","Priorités","Planning","Effectifs","Coûts","Grilles tarifaires","Analyses","Rapports","Prestataires","Suivi maritime","Suivi aérien","Stocks / WMS","Journal d’audit","Apprentissage","Paramètres"};
- // Main window: side menu with the search box, page area, toast; a timer reloads the state while it is open.
+ // Main window: side menu (a click clears the selected dossier) with the search box, page area, toast; a timer reloads the state while it is open.
  void Open()
  {
   page=V();search=new TextBox{Padding=new Thickness(6),Margin=new Thickness(0,0,0,14),ToolTip="Rechercher un dossier (TC, fournisseur, conditionnement)"};search.TextChanged+=delegate{Run(()=>Show("Arrivages"));};
   var menu=V(T("RECEPTION CONTROL 360",16,Brushes.White,true),T("Contrôle des réceptions",10,C("#BFD3E0")),Gap(14),search);
-  foreach(var n in Menu){var x=n;var b=B(x,()=>Show(x));b.HorizontalAlignment=HorizontalAlignment.Stretch;b.HorizontalContentAlignment=HorizontalAlignment.Left;menu.Children.Add(b);}
+  foreach(var n in Menu){var x=n;var b=B(x,()=>{sel=null;Show(x);});b.HorizontalAlignment=HorizontalAlignment.Stretch;b.HorizontalContentAlignment=HorizontalAlignment.Left;menu.Children.Add(b);}
   var area=new ScrollViewer{Content=new Border{Padding=new Thickness(26),Child=page},VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Background=C("#F4F8FB")};Grid.SetColumn(area,1);
   toast=new TextBlock{Background=Navy,Foreground=Brushes.White,Padding=new Thickness(16,10,16,10),Margin=new Thickness(20),MaxWidth=520,TextWrapping=TextWrapping.Wrap,HorizontalAlignment=HorizontalAlignment.Right,VerticalAlignment=VerticalAlignment.Bottom,Visibility=Visibility.Collapsed};Grid.SetColumn(toast,1);
   var g=new Grid();g.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(230)});g.ColumnDefinitions.Add(new ColumnDefinition());
