@@ -19,10 +19,11 @@ def staff(p):
     out = []
     for i, name, per, r, fee, note in opts:
         gain = n * per * days
-        short = max(0.0, hours - cap - gain)
+        use = 0 if blocked else gain  # a blocked reinforcement cannot produce: its hours cover nothing, its cost stays
+        short = max(0.0, hours - cap - use)
         issues = (["Blocage de quai, de documents ou de matériel : le renfort ne peut pas produire."] if blocked else []) + \
                  (["Charge non couverte : %s h·p." % round(short, 1)] if short else []) + [note]
-        out.append({"id": i, "name": name, "feasible": 0 if blocked else 1, "coverage": round(min(100.0, (cap + gain) / hours * 100) if hours > 0 else 100.0, 1),
+        out.append({"id": i, "name": name, "feasible": 0 if blocked else 1, "coverage": round(min(100.0, (cap + use) / hours * 100) if hours > 0 else 100.0, 1),
                     "status": "Non faisable : blocage" if blocked else "Couverture partielle" if short else "Couvre la charge",
                     "extra": round(gain * r + fee * n, 2), "gain": round(gain, 2),
                     "quota_violations": math.ceil(short / per),  # person-days beyond the daily quota that covering the rest would need
@@ -148,6 +149,7 @@ def categorize(db, p, ctx):
         raise Refus("Calcul introuvable.")
     db.execute("INSERT INTO tariff_expenses(assessment, supply, invoice_no, amount, source, ts) VALUES(?,?,?,?,?,?)",
                (a["id"], a["dossier"], text(p.get("invoice_no")), num(p.get("amount")), text(p.get("source")), now()))
+    db.execute("UPDATE tariff_assessments SET status='Facturé' WHERE id=?", (a["id"],))
     ctx["detail"] = ("id=%s " % a["dossier"] if a["dossier"] else "") + "calcul=%s facture=%s montant=%s" % (a["id"], text(p.get("invoice_no")), num(p.get("amount")))
 
 

@@ -155,6 +155,9 @@ def analyze(db, p):
 def import_book(db, p, ctx):
     path = text(p.get("path"))
     sheets, records, errors = read(path)
+    old = db.execute("SELECT name, ts FROM historical_books WHERE sha256=?", (core.sha256_file(path),)).fetchone()
+    if old:
+        raise Refus("Classeur déjà importé : %s, le %s." % (old["name"], old["ts"][:10]))
     name = os.path.basename(path)
     stored, sha = dossiers.keep(db, path)  # the original kept in the profile, encrypted on a protected profile
     kept = os.path.join(profile_dir(), "documents", stored)

@@ -48,6 +48,7 @@ def finish(db, p):
     if not s["n"]:
         raise Refus("Aucune intervention mesurée pour la phase %s de ce dossier." % ph)
     run = {"dossier": d["id"], "phase": ph, "hours": round(s["h"], 2), "baseline": initial_phases(dict(d), settings(db))[ph], "operators": s["o"], "break_minutes": s["b"]}
+    db.execute("DELETE FROM runs WHERE dossier=? AND phase=?", (d["id"], ph))  # a phase closed again replaces its earlier run
     db.execute("INSERT INTO runs(dossier, phase, hours, baseline, operators, break_minutes, ts) VALUES(?,?,?,?,?,?,?)", tuple(run.values()) + (now(),))
     return run
 

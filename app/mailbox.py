@@ -235,7 +235,7 @@ def examine(db, w, raw):
     words = body(m, ("plain",))
     sender = email.utils.parseaddr(str(m["from"] or ""))[1]
     sent = getattr(m["date"], "datetime", None)
-    etas = re.findall(r"(?m)^[ \t]*ETA[ \t]*:[ \t]*(\d{4}-\d{2}-\d{2})(?:[ T](\d{2}:\d{2}))?[ \t]*$", words or "")
+    etas = re.findall(r"(?m)^[ \t]*ETA[ \t]*:[ \t]*(\d{4}-\d{2}-\d{2})(?:[ T](\d{2}:\d{2}))?[ \t\r]*$", words or "")
     words = "%s\n%s" % (m["subject"] or "", words)
     reason = ("Expéditeur %s différent de %s" % (sender, w["sender"]) if sender.lower() != w["sender"].lower() else
               "Format non pris en charge (texte brut attendu)" if body(m, ("plain",)) is None else

@@ -1,5 +1,5 @@
 """Planning: blocks of the day, resources and dossier constraints, proposals, validation, programme comparison, load forecast, backlog."""
-import datetime, json
+import datetime, functools, json
 from core import action, state_part, Refus, num, day, yes, text, rows, settings, dossiers, snapshot, PHASES
 
 
@@ -78,17 +78,18 @@ def put(db, vals, bid=None):
 
 
 def plan(db, on, ds, t0=0.0):
-    """Proposed blocks for the dossiers `ds` on the day `on`, phase after phase, from t0, in the free hours (less breaks) of a validated team
-    and dock working that day; the estimated hours not yet planned, split around breaks and other blocks. Returns the count."""
+    """Proposed blocks for the dossiers `ds` on the day `on`, phase after phase, from t0, in the free hours (less breaks) of a validated team,
+    dock and required equipment working that day; the estimated hours not yet planned, split around breaks and other blocks. Returns the count."""
     res, cons, blocks, n = working(resources(db), on), constraints(db), rows(db, "SELECT * FROM plan_blocks"), 0
     teams = [r for r in res if r["kind"] == "Équipe" and r["capacity"] > 0]
     docks = [r for r in res if r["kind"] == "Quai"]
-    busy = lambda k, name: [(b["start"], b["end"]) for b in blocks if b["day"] == on and b[k] == name]
+    busy = lambda k, name: [(b["start"], b["end"]) for b in blocks if b["day"] == on and name in split(b[k])]
     for d in open_on(ds, on):
         c = cons.get(d["id"])
         if blocked(c, res):
             continue
         need, t = set(split(c and c["skills"])), t0
+        gear = [r for r in res if r["kind"] == "Matériel" and r["name"] in split(c and c["equipment"])]
         for ph in PHASES:
             mine = [b for b in blocks if b["dossier"] == d["id"] and b["phase"] == ph]
             left = d["estimate"]["phases"][ph] - sum((b["end"] - b["start"]) * b["operators"] for b in mine)
@@ -96,7 +97,8 @@ def plan(db, on, ds, t0=0.0):
             while left > 0.05:
                 slots = [(max(a, t), b, tm, dk) for tm in teams if ph in split(tm["phases"]) and need <= set(split(tm["skills"]))
                          for dk in docks if ph in split(dk["phases"])
-                         for a, b in meet(free(tm, busy("team", tm["name"])), free(dk, busy("dock", dk["name"]))) if b - max(a, t) > 0.01]
+                         for a, b in functools.reduce(meet, [free(e, busy("equipment", e["name"])) for e in gear],
+                                                      meet(free(tm, busy("team", tm["name"])), free(dk, busy("dock", dk["name"])))) if b - max(a, t) > 0.01]
                 if not slots:
                     break
                 a, b, tm, dk = min(slots, key=lambda x: x[0])
@@ -184,6 +186,8 @@ def compare_for(db, on, ds):
 def schedule_save(db, p):
     on, bid, start, end = day(p.get("day")), p.get("id") or None, num(p.get("start"), 7.5), num(p.get("end"), 9.5)
     team, dock = text(p.get("team")), text(p.get("dock"))
+    if not on or end <= start:
+        raise Refus("Créneau invalide : indiquer le jour et une fin après le début.")
     for b in rows(db, 'SELECT b.*, d.ref FROM plan_blocks b LEFT JOIN dossiers d ON d.id=b.dossier WHERE b.day=? AND b.id IS NOT ? AND b.start<? AND b."end">?',
                   (on, bid, end, start)):
         for k, v, what in (("team", team, "de l’équipe"), ("dock", dock, "du quai")):
@@ -220,10 +224,13 @@ def resource_save(db, p):
     name = text(p.get("name"))
     if not name:
         raise Refus("Indiquer le nom unique de la ressource.")
+    breaks = [[num(x) for x in b.split("-")] for b in split(p.get("breaks"))]
+    if any(len(b) != 2 or b[0] >= b[1] for b in breaks):
+        raise Refus("Pauses invalides : « début-fin » attendu, le début avant la fin (ex. 12-13 ; 15-15.25).")
     db.execute("INSERT OR REPLACE INTO plan_resources VALUES(?,?,?,?,?,?,?,?,?,?)", (
         name, text(p.get("kind")) or "Équipe", num(p.get("capacity"), 1), ";".join(split(p.get("phases"))), ";".join(split(p.get("skills"))),
         json.dumps([int(num(x)) for x in split(p.get("weekdays", "0;1;2;3;4"))]), num(p.get("start"), 7.5), num(p.get("end"), 17),
-        json.dumps([[num(x) for x in b.split("-")] for b in split(p.get("breaks"))]), 1 if yes(p.get("validated")) else 0))
+        json.dumps(breaks), 1 if yes(p.get("validated")) else 0))
 
 
 @action("optimizer/compare", "read")

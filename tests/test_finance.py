@@ -25,6 +25,12 @@ def test_staff_scenarios_costs_and_blocked(engine):
     assert engine("reinforcement/save", dict(STAFF, title="Scénario stocké imprimable", note=""))["id"] == 1
 
 
+def test_a_blocked_reinforcement_covers_nothing_but_keeps_its_cost(engine):
+    blocked = engine("staff/simulate", dict(STAFF, blocked=True))["scenarios"]
+    assert [(s["coverage"], s["extra"]) for s in blocked] == [(56, 600), (56, 1680)]  # 84 of 150 h·p, as without reinforcement
+    assert all("Charge non couverte : 66.0 h·p." in s["issues"] for s in blocked)
+
+
 def test_reinforcement_study_backlog_day_by_day(engine):
     r = {x["name"]: x for x in engine("rh/compare", RH)}
     assert (r["Sans renfort"]["remaining"], r["Heures supplémentaires"]["cost"], r["Heures supplémentaires"]["remaining"]) == (100, 1200, 60)
@@ -50,6 +56,13 @@ def test_grids_versions_bands_free_days_and_invoice(engine):
     assert [(g["id"], g["version"], g["validated"]) for g in t["grids"]] == [("new:A", 2, 1), ("new:B", 1, 1)]
     assert t["assessments"][1]["case"] == 5 and t["assessments"][1]["amount"] == 170
     assert t["expenses"][0]["supply"] == 5 and t["expenses"][0]["amount"] == 165.5
+
+
+def test_an_invoice_marks_its_assessment_invoiced(engine):
+    grid(engine, "B", "Calendaires")
+    a = engine("assessTariff", {"case": "", "grid": "new:B", "start_date": "2025-04-25", "end_date": "2025-05-09", "assessment_ref": "D1"})
+    engine("categorize", {"assessment": a["id"], "invoice_no": "F-1", "amount": "420", "source": "Saisie"})
+    assert engine.state()["tariffs"]["assessments"][0]["status"] == "Facturé"
 
 
 def test_amounts_projection_and_period_report(engine, tmp_path):

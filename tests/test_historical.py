@@ -50,3 +50,10 @@ def test_import_keeps_every_row_anomalies_and_the_original(engine, tmp_path):
     assert os.path.exists(engine.profile / "documents" / ("%s_BDD RECEPTION reflex.xlsx" % sha[:16]))
     assert sha in engine.state()["audit"][0]["detail"]
     assert engine.state()["dossiers"] == []
+
+
+def test_a_workbook_already_imported_is_refused(engine, tmp_path):
+    path = book(tmp_path / "BDD RECEPTION reflex.xlsx")
+    engine("historical/import", {"path": path})
+    assert "déjà importé" in engine.refused("historical/import", {"path": path})
+    assert engine.state()["historical"]["count"] == 5

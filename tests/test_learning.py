@@ -35,6 +35,15 @@ def test_finish_phase_keeps_a_run_against_the_initial_rules(engine):
     assert engine.state()["learning"]["runs"][0]["baseline"] == 5.0
 
 
+def test_a_phase_closed_again_replaces_its_run(engine):
+    dossiers(engine, 1)
+    engine("phase/session", form(1))
+    for _ in range(10):
+        engine("phase/finish", {"dossier": 1, "phase": "Dépotage"})
+    assert len(engine.state()["learning"]["runs"]) == 1
+    assert "(1 disponibles)" in engine.refused("model/train")
+
+
 def runs(engine, hours):
     for i, h in zip(dossiers(engine, len(hours)), hours):
         engine("phase/session", form(i, start="2024-03-04T08:00", end="2024-03-04T09:00", operators=str(h), breaks="0"))

@@ -80,3 +80,14 @@ def test_notifications_become_proposed_observations(engine, tmp_path):
     assert (w["reference"], w["enabled"], w["destination"]) == ("MSCU1234567", 1, "FRLEH") and "dossier" in s["exploitation"]["monitoring"]
     engine("notifications/toggle", {"id": w["id"], "enabled": False})
     assert engine.state()["notifications"]["watches"][0]["enabled"] == 0
+
+
+def test_notification_saved_with_crlf_lines_is_read(engine, tmp_path):
+    d = engine("dossier/save", {"ref": "ARR-001", "eta": "2025-03-10", "available": False})["id"]
+    link = engine("tracking/link", {"ref": "ARR-001", "carrier": "MSC", "kind": "TC", "reference": "MSCU1234567", "dossier": d})["id"]
+    (tmp_path / "n").mkdir()
+    (tmp_path / "n" / "crlf.eml").write_bytes(NOTE.format("notify@msc.example", 1).replace("\n", "\r\n").encode())
+    engine("notifications/configure", {"folder": str(tmp_path / "n"), "sender": "notify@msc.example", "destination": "FRLEH", "start": "2025-03-01",
+                                       "end": "2025-03-31", "authorized": "OUI", "enabled": "OUI", "tracking": link})
+    engine("notifications/read", {})
+    assert [r["status"] for r in engine.state()["notifications"]["receipts"]] == ["Observation proposée"]

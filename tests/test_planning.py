@@ -45,6 +45,19 @@ def test_resources_blocks_conflicts_and_validation(engine):
         (ids["TC-A"], "Pointage", 7, 9, "", "Validé"), (ids["TC-B"], "Dépotage", 9.5, 11, "Chariot", "Validé")]
 
 
+def test_a_block_needs_a_day_and_an_end_after_its_start(engine):
+    ids = site(engine)
+    assert "jour" in block(engine, ids["TC-A"], "7.5", "9.5", "Équipe A", "Quai 1", day="")["error"]
+    assert "fin après le début" in block(engine, ids["TC-A"], "9.5", "7.5", "Équipe A", "Quai 1")["error"]
+    assert engine.state()["blocks"] == []
+
+
+def test_a_break_needs_its_start_and_end(engine):
+    for breaks in ("12", "13-12"):
+        assert "début-fin" in engine.refused("resource/save", {"name": "Équipe A", "kind": "Équipe", "breaks": breaks, "validated": True})
+    assert engine.state()["resources"]["items"] == []
+
+
 def test_propose_within_hours_less_breaks_skipping_unready_documents(engine):
     ids = site(engine)
     assert engine("schedule/propose", {"day": DAY})["count"] == 6
@@ -54,6 +67,18 @@ def test_propose_within_hours_less_breaks_skipping_unready_documents(engine):
     a = [(b["phase"], b["start"], round(b["end"], 2)) for b in blocks if b["document_id"] == ids["TC-A"]]
     assert a == [("Dépotage", 7.5, 9.5), ("Pointage", 9.5, 11.5), ("Rangement", 11.5, 12), ("Rangement", 13, 13.84)]  # 2.67 h·p at 2 pers.
     assert engine("schedule/propose", {"day": DAY})["count"] == 0  # the day is full
+
+
+def test_proposals_keep_to_the_free_hours_of_required_equipment(engine):
+    ids = site(engine)
+    for name, kind in (("Chariot 1", "Matériel"), ("Équipe C", "Équipe"), ("Quai 2", "Quai")):
+        engine("resource/save", {"name": name, "kind": kind, "capacity": "2", "phases": "Dépotage;Pointage;Rangement", "start": "8" if kind == "Matériel" else "7.5",
+                                 "end": "12" if kind == "Matériel" else "17", "validated": True})
+    for ref in ("TC-A", "TC-B"):
+        engine("resource/save", {"kind": "Dossier", "dossier": ids[ref], "documents_ready": True, "skills": "", "equipment": "Chariot 1", "source": ""})
+    engine("schedule/propose", {"day": DAY})
+    spans = sorted((b["start"], b["end"]) for b in engine.state()["blocks"])
+    assert spans[0][0] == 8 and spans[-1][1] == 12 and all(x[1] <= y[0] for x, y in zip(spans, spans[1:]))  # one truck: no overlap
 
 
 def test_compare_programmes_and_apply_with_snapshot(engine):
