@@ -208,7 +208,7 @@ internal partial class ReceptionApp
             double gap=scenarios.Where(x=>N(G(x,"id"))==0).Sum(x=>N(G(x,"extra")))-scenarios.Where(x=>N(G(x,"id"))==1).Sum(x=>N(G(x,"extra")));
             result.Children.Add(V(T("⟡ Arbitrage pré-calculé",12,Navy,true),
                 T(scenarios.Count>0 && N(G(scenarios[0],"id"))==0
-                    ? "Choix permanent. "+Dec(N(values["days"].Text))+" jours couvrent la charge, absorbent l’arriéré des dépotages en 12 mois et coûtent "+Money(gap)+" de plus que le temps supplémentaire."
+                    ? "Choix permanent. "+Dec(N(values["days"].Text))+" jours couvrent "+Dec(G(scenarios[0],"coverage"))+" % de la charge et coûtent "+Money(gap)+" de plus que le temps supplémentaire."
                     : "Heures supplémentaires. Blocage exogène ou urgence sans recrutement ; "+Money(gap)+" sont économisés par rapport au choix permanent.",11,Muted,true)));
             // The save call sends the same hypotheses as the simulation, plus a title and a note.
             // The note is filled only when the blocking box is checked.

@@ -140,7 +140,7 @@ partial class ReceptionApp {
       // Requires a chosen archive and a phrase of at least 20 characters before any process is
       // started.
       if (@file.Text == "" || phrase.Password.Length < 20) throw new Exception("Archive et phrase de reprise requises.");
-      var start = new ProcessStartInfo(Path.Combine(Root, "runtime", "python.exe"), "\"" + Path.Combine(Root, "app", "recovery_tool.py") + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = Root };
+      var start = new ProcessStartInfo(Path.Combine(Root, "runtime", "python.exe"), "\"" + Path.Combine(Root, "app", "recovery_tool.py") + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = false, StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = Root };
       using (var process = Process.Start(start)) {
         // Closing the writer ends standard input, which signals the tool that the single JSON
         // request line is complete.
@@ -151,9 +151,9 @@ partial class ReceptionApp {
         // The phrase box is cleared once the request has been written, so it is emptied even if
         // the tool then fails or times out.
         phrase.Clear();
-        // Only the first output line is read, and it is read before waiting, so the tool's reply
-        // is taken while the process may still be running.
-        var line = process.StandardOutput.ReadLine();
+        // Only the first output line is read; the read starts before waiting, so the tool's reply
+        // is taken while the process may still be running, and the wait below bounds it.
+        var read = process.StandardOutput.ReadLineAsync();
         // Waits at most 90000 ms (90 seconds); on timeout the process is killed and recovery is
         // reported as interrupted.
         if (!process.WaitForExit(90000)) {
@@ -162,6 +162,7 @@ partial class ReceptionApp {
         }
         // No output line means no confirmation; that case and a reply whose "ok" is false both
         // raise an error.
+        var line = read.Result;
         var result = line == null ? null : Json.DeserializeObject(line);
         if (result == null || !Convert.ToBoolean(G(result, "ok"))) throw new Exception(result == null ? "Reprise non confirmée." : S(G(result, "error")));
         MessageBox.Show(owner.win, "Reprise effectuée. Relancez Lancer.cmd, créez une nouvelle sauvegarde de reprise et vérifiez vos paramètres métier.", "Reprise RC360");
