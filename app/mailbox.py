@@ -47,7 +47,8 @@ def configure(db, p, ctx):
         if not db.execute("SELECT 1 FROM mail_accounts WHERE id=?", (p["id"],)).fetchone():
             raise Refus("Boîte introuvable.")
         f = {k: v for k, v in f.items() if v != "" or k not in ("username", "evidence")}  # the form does not prefill them
-        db.execute("UPDATE mail_accounts SET %s, next_read=NULL WHERE id=?" % ", ".join(k + "=?" for k in f), (*f.values(), p["id"]))
+        db.execute("UPDATE mail_accounts SET %s, next_read=NULL, last_uid=CASE WHEN folder=? THEN last_uid ELSE 0 END WHERE id=?" % ", ".join(k + "=?" for k in f),
+                   (*f.values(), f["folder"], p["id"]))  # UIDs belong to a folder: another folder is read from its first message
         ident = int(p["id"])
     elif not secret:
         raise Refus("Indiquer le secret de la boîte.")
@@ -306,7 +307,7 @@ def notif_periodic(db):
 @state_part
 def part(db, out):
     out["mailbox"] = {
-        "accounts": rows(db, "SELECT id, address, imap_host, smtp_host, smtp_port, enabled, status FROM mail_accounts ORDER BY id"),
+        "accounts": rows(db, "SELECT id, address, imap_host, smtp_host, smtp_port, folder, enabled, status FROM mail_accounts ORDER BY id"),
         "proposals": rows(db, "SELECT d.id, d.ref, COUNT(a.id) AS alerts, 'Alertes ouvertes : ' || GROUP_CONCAT(DISTINCT a.category) AS reason "
                               "FROM alerts a JOIN dossiers d ON d.id=a.dossier WHERE a.status='Ouverte' GROUP BY d.id ORDER BY d.ref"),
         "drafts": rows(db, "SELECT m.id, d.ref AS dossier_ref, a.address, m.status, m.ts FROM mail_drafts m LEFT JOIN dossiers d ON d.id=m.dossier "

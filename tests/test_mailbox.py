@@ -40,6 +40,10 @@ def test_configure_read_and_link(box):
     assert s["mailbox"]["messages"][0]["dossier_ref"] == "ARR-002"
     assert "proposition initiale : ARR-001" in s["audit"][0]["detail"]
     assert "pw-Secret42" not in json.dumps(s, ensure_ascii=False)
+    e("mailbox/configure", dict(account, authorized=True, enabled=True))  # the same folder: nothing read again
+    assert "0 message(s)" in e("mailbox/read", {})["status"]
+    e("mailbox/configure", dict(account, folder="Archives", authorized=True, enabled=True))  # another folder: read from its first message
+    assert "2 message(s)" in e("mailbox/read", {})["status"]
 
 
 def test_draft_approved_then_sent(box, engine):
