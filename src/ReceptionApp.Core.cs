@@ -19,7 +19,7 @@ using Microsoft.Win32;
 // Core of the shell: values, building blocks, engine calls, navigation, main window and Main.
 internal partial class ReceptionApp
 {
- private sealed partial class TariffAssessment{public ReceptionApp uq;public object grid;}
+ private sealed partial class TariffAssessment{public ReceptionApp app;public object grid;}
  static readonly CultureInfo Fr=CultureInfo.GetCultureInfo("fr-FR");
  static readonly JavaScriptSerializer Json=new JavaScriptSerializer{MaxJsonLength=int.MaxValue};
  // Root holds app\ and runtime\: the exe's folder, or its parent when app\ is not beside the exe.
@@ -147,7 +147,7 @@ internal partial class ReceptionApp
  // ctx = {dossier, account, mode}; the "relance" mode opens the alert reminder form (purpose Relance).
  void ComposeDraft(Dictionary<string,object> ctx){var dossier=D("id",G(ctx,"dossier"));var account=D("id",G(ctx,"account"));if(S(G(ctx,"mode"))=="relance")new AlertReminder{app=this,dossier=dossier}.Prepare(account);else new MailboxDraftForm{app=this,account=account}.Prepare(dossier);}
  // Start of the plan in minutes: the earliest declared resource start, or now when planning today.
- double DA(){var start=A(G(G(state,"resources"),"items")).Select(r=>N(G(r,"start"))).DefaultIfEmpty(7.5).Min()*60;return planDay.Date==DateTime.Today?Math.Max(start,DateTime.Now.TimeOfDay.TotalMinutes):start;}
+ double PlanStartMinutes(){var start=A(G(G(state,"resources"),"items")).Select(r=>N(G(r,"start"))).DefaultIfEmpty(7.5).Min()*60;return planDay.Date==DateTime.Today?Math.Max(start,DateTime.Now.TimeOfDay.TotalMinutes):start;}
  double RealHours(){return A(G(G(state,"learning"),"sessions")).Sum(s=>N(G(s,"hours")));}
  double RealValuation(List<object> ds){return A(G(G(state,"learning"),"sessions")).Where(s=>ds.Any(d=>S(G(d,"id"))==S(G(s,"dossier")))).Sum(s=>N(G(s,"hours"))*N(G(s,"rate")??G(Settings,"hourly_rate")));}
 

@@ -29,13 +29,13 @@ internal partial class ReceptionApp {
     fee.Children.Add(Row("Dépenses rapprochées", expenses.Any()?Eur(expenses.Sum(x=>N(G(x,"amount")))):"Non disponibles"));
     fee.Children.Add(Note(calculated?"Dernier calcul par catégorie, selon grilles validées et dates saisies. Aucune facture ni charge comptable vérifiée.":"Aucune grille affectée : risque indicatif au tarif unique. Créez une grille sourcée et validée pour séparer les frais et appliquer les paliers.", !calculated));
     fee.Children.Add(B("Grilles et détail",()=>Show("Grilles tarifaires"), false));
-    var swe=V(T("Scénarios de renfort d’équipe",14,Navy,true),Gap(12));
+    var reinforcement=V(T("Scénarios de renfort d’équipe",14,Navy,true),Gap(12));
     // The scenario inputs after hours, capacity and rate are fixed here and match the assumptions
     // stated in the note below; change both together.
     var scenarios=A(Call("scenario",D("hours",ds.Sum(x=>N(G(G(x,"estimate"),"hours"))),"capacity",G(Settings,"daily_capacity"),"rate",G(Settings,"hourly_rate"),"people",2,"days",5,"premium",25,"interim_rate",32,"cdd_rate",26,"onboarding",150,"blocked",false)));
-    foreach(var s in scenarios) swe.Children.Add(Row(S(G(s,"name")),Eur(G(s,"cost"))));
-    swe.Children.Add(Gap(14)); swe.Children.Add(Note("Hypothèses : 2 personnes, 5 jours, tarifs initiaux. Modifiez-les dans le simulateur avant de décider.")); swe.Children.Add(B("Étudier les scénarios",()=>Show("Effectifs"),true));
-    page.Children.Add(Columns(new[]{1.0,1.0,1.1},Card(cost),Card(fee),Card(swe)));
+    foreach(var s in scenarios) reinforcement.Children.Add(Row(S(G(s,"name")),Eur(G(s,"cost"))));
+    reinforcement.Children.Add(Gap(14)); reinforcement.Children.Add(Note("Hypothèses : 2 personnes, 5 jours, tarifs initiaux. Modifiez-les dans le simulateur avant de décider.")); reinforcement.Children.Add(B("Étudier les scénarios",()=>Show("Effectifs"),true));
+    page.Children.Add(Columns(new[]{1.0,1.0,1.1},Card(cost),Card(fee),Card(reinforcement)));
     // The bar shows the human share of the total; a zero total gives an empty bar instead of
     // dividing by zero.
     var bar=Columns(new[]{1.0,2.0,1.0},V(T("Coût total estimé",13,Navy,true),T("Prévision au "+DateTime.Today.ToString("dd/MM/yyyy"),10,Muted)),V(new ProgressBar{Value=total>0?human/total*100:0,Maximum=100,Height=15,Foreground=Blue,Background=Orange,BorderThickness=new Thickness(0)},Gap(8),H(T("Moyens humains : "+Eur(human),12,Blue,true),new Border{Width=24},T("Frais TC : "+Eur(fees),12,C("#BD701E"),true))),T(Eur(total),29,Navy,true));

@@ -7,14 +7,14 @@ using Microsoft.Win32;
 
 internal partial class ReceptionApp {
  private sealed partial class TariffAssessment {
-  public void Program(Dictionary<string, object> p) {
+  public void Assess(Dictionary<string, object> p) {
    // Finds the dossier by reference in the loaded list; when several share a reference, the first
    // one wins, and when none match, the exception message is shown to the user.
-   object d=uq.Ds.FirstOrDefault(x=>S(G(x,"ref"))==S(G(p,"ref")));
+   object d=app.Ds.FirstOrDefault(x=>S(G(x,"ref"))==S(G(p,"ref")));
    if(d==null) throw new Exception("Dossier introuvable.");
    // The dossier and tariff ids are written into the caller's map, so the same dictionary is
    // changed for the caller as well.
-   p["dossier"]=G(d,"id"); p["tariff"]=G(grid,"id"); uq.Call("tariff/assess",p);
+   p["dossier"]=G(d,"id"); p["tariff"]=G(grid,"id"); app.Call("tariff/assess",p);
   }
  }
  private sealed class AnalysisView {

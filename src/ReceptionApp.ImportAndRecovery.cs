@@ -127,25 +127,25 @@ partial class ReceptionApp {
   }
 
   private sealed class RecoveryTool {
-    public TextBox @file;
+    public TextBox archive;
     public PasswordBox phrase;
     public ReceptionApp owner;
 
     public void Browse() {
       var dialog = new OpenFileDialog { Filter = "Archive chiffrée RC360|*.rc360" };
-      if (dialog.ShowDialog(owner.win) == true) @file.Text = dialog.FileName;
+      if (dialog.ShowDialog(owner.win) == true) archive.Text = dialog.FileName;
     }
 
     public void Recover() {
       // Requires a chosen archive and a phrase of at least 20 characters before any process is
       // started.
-      if (@file.Text == "" || phrase.Password.Length < 20) throw new Exception("Archive et phrase de reprise requises.");
+      if (archive.Text == "" || phrase.Password.Length < 20) throw new Exception("Archive et phrase de reprise requises.");
       var start = new ProcessStartInfo(Path.Combine(Root, "runtime", "python.exe"), "\"" + Path.Combine(Root, "app", "recovery_tool.py") + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = false, StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = Root };
       using (var process = Process.Start(start)) {
         // Closing the writer ends standard input, which signals the tool that the single JSON
         // request line is complete.
         using (var writer = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false))) {
-          writer.WriteLine(Json.Serialize(D(new Object[] { "path", @file.Text, "password", phrase.Password })));
+          writer.WriteLine(Json.Serialize(D(new Object[] { "path", archive.Text, "password", phrase.Password })));
           writer.Flush();
         }
         // The phrase box is cleared once the request has been written, so it is emptied even if

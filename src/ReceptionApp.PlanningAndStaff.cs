@@ -33,7 +33,7 @@ internal partial class ReceptionApp
     {
         Title("Planning des réceptions","Organisation des équipes, quais et opérations",
             B("‹",()=>{planDay=planDay.AddDays(-1);Show("Planning");}),
-            B(planDay.ToString("dddd d MMMM yyyy",CultureInfo.GetCultureInfo("fr-FR")),()=>{planDay=DateTime.Today;Show("Planning");}),
+            B(planDay.ToString("dddd d MMMM yyyy",Fr),()=>{planDay=DateTime.Today;Show("Planning");}),
             B("›",()=>{planDay=planDay.AddDays(1);Show("Planning");}));
         page.Children.Add(H(B("Ressources et contraintes",ResourcePage),
             B("Comparer les programmes",ComparePrograms),
@@ -72,7 +72,7 @@ internal partial class ReceptionApp
                 // count.
                 var dd=(planView=="Semaine"? planDay.AddDays(-(((int)planDay.DayOfWeek)+6)%7):new DateTime(planDay.Year,planDay.Month,1)).AddDays(n);
                 var rows=Rows("blocks").Where(b=>S(G(b,"day"))==dd.ToString("yyyy-MM-dd")).ToList();
-                return D("day",dd.ToString("ddd dd/MM",CultureInfo.GetCultureInfo("fr-FR")),"count",rows.Count,
+                return D("day",dd.ToString("ddd dd/MM",Fr),"count",rows.Count,
                     "hours",Dec(rows.Sum(b=>(N(G(b,"end"))-N(G(b,"start")))*N(G(b,"operators")))),
                     "refs",string.Join(", ",rows.Select(b=>S(G(Ds.FirstOrDefault(d=>S(G(d,"id"))==S(G(b,"document_id"))),"ref"))).Distinct()));
             }).ToList(),null,410);
@@ -224,12 +224,12 @@ internal partial class ReceptionApp
         var phaseRows=new List<Dictionary<string,object>>();
         foreach(string p in new[]{"Dépotage","Pointage","Rangement"})
         {
-            var values2=A(G(backlog,p));
+            var phaseBacklog=A(G(backlog,p));
             // Backlog arrays are read by day index, where index 6 is D+7. Arrays that are too
             // short give Dec(null) for the missing horizons, not an exception.
-            phaseRows.Add(D("phase",p,"7",Dec(values2.ElementAtOrDefault(6)),"15",Dec(values2.ElementAtOrDefault(14)),
-                "30",Dec(values2.ElementAtOrDefault(29)),"60",Dec(values2.ElementAtOrDefault(59)),
-                "90",Dec(values2.ElementAtOrDefault(89)),"365",Dec(values2.ElementAtOrDefault(364))));
+            phaseRows.Add(D("phase",p,"7",Dec(phaseBacklog.ElementAtOrDefault(6)),"15",Dec(phaseBacklog.ElementAtOrDefault(14)),
+                "30",Dec(phaseBacklog.ElementAtOrDefault(29)),"60",Dec(phaseBacklog.ElementAtOrDefault(59)),
+                "90",Dec(phaseBacklog.ElementAtOrDefault(89)),"365",Dec(phaseBacklog.ElementAtOrDefault(364))));
         }
         page.Children.Add(Card(V(T("Engorgements prévisionnels · arriéré en heures-personnes",15,Navy,true),
             Table(new[]{"Étape","J+7","J+15","J+30","J+60","J+90","12 mois"},
