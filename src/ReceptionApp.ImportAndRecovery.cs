@@ -12,7 +12,7 @@ partial class ReceptionApp {
   private sealed partial class TrackingChoice {
     public void ApplyDecision(Dictionary<String, Object> p) {
       p["id"] = G(r, "id");
-      p["decision"] = (Object)choice;
+      p["decision"] = choice;
       app.Call("tracking/decision", p);
       app.Reload();
       app.Show("Suivi maritime");
@@ -33,7 +33,7 @@ partial class ReceptionApp {
 
     public void Toggle() {
       // Sends the opposite of the current state, with a 900-second (15-minute) interval.
-      owner.Call("ais/configure", D(new Object[] { "enabled", (Object)!(N(G(control, "enabled")) == 1d), "interval_seconds", (Object)900 }));
+      owner.Call("ais/configure", D("enabled", !(N(G(control, "enabled")) == 1d), "interval_seconds", 900));
       owner.Reload();
       owner.Toast("Réglage enregistré. Surveillance pendant l’ouverture de l’application uniquement.");
     }
@@ -44,10 +44,10 @@ partial class ReceptionApp {
     public ReceptionApp owner;
 
     public void Import(Dictionary<String, Object> p) {
-      p["path"] = (Object)f.FileName;
+      p["path"] = f.FileName;
       // The "watch" field is true only when its text reads OUI, case-insensitively; any other text
       // gives false.
-      p["watch"] = (Object)(S(G(p, "watch")).ToUpperInvariant() == "OUI");
+      p["watch"] = S(G(p, "watch")).ToUpperInvariant() == "OUI";
       var result = owner.Call("maritime/import", p);
       owner.Toast(Convert.ToBoolean(G(result, "changed")) ? F(G(result, "count")) + " événements contrôlés." : "Aucun changement depuis la dernière lecture.");
     }
@@ -97,7 +97,7 @@ partial class ReceptionApp {
     public ReceptionApp owner;
 
     public void Export(String password, Boolean daily) {
-      var data = D(new Object[] { "path", f.FileName, "password", password, "schedule", (Object)daily });
+      var data = D("path", f.FileName, "password", password, "schedule", daily);
       try {
         owner.Call("vault/export", data);
       } finally {
@@ -114,7 +114,7 @@ partial class ReceptionApp {
     public ReceptionApp owner;
 
     public void Restore(String password, Boolean daily) {
-      var data = D(new Object[] { "path", f.FileName, "password", password, "confirmed", (Object)true });
+      var data = D("path", f.FileName, "password", password, "confirmed", true);
       try {
         owner.Call("vault/restore", data);
       } finally {
@@ -145,7 +145,7 @@ partial class ReceptionApp {
         // Closing the writer ends standard input, which signals the tool that the single JSON
         // request line is complete.
         using (var writer = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false))) {
-          writer.WriteLine(Json.Serialize(D(new Object[] { "path", archive.Text, "password", phrase.Password })));
+          writer.WriteLine(Json.Serialize(D("path", archive.Text, "password", phrase.Password)));
           writer.Flush();
         }
         // The phrase box is cleared once the request has been written, so it is emptied even if
@@ -178,7 +178,7 @@ partial class ReceptionApp {
     public ReceptionApp owner;
 
     public void Import() {
-      owner.Call("historical/import", D(new Object[] { "path", f.FileName }));
+      owner.Call("historical/import", D("path", f.FileName));
       modal.Close();
       owner.Reload();
       owner.Show("Arrivages");
@@ -205,13 +205,13 @@ partial class ReceptionApp {
       // Index 0 is the "Non associée" entry, so it maps to null; any other entry maps to its
       // zero-based column index, e.g. SelectedIndex 3 gives column 2.
       foreach (var pair in controls) mapping[pair.Key] = pair.Value.SelectedIndex <= 0 ? null : (Object)(pair.Value.SelectedIndex - 1);
-      return D(new Object[] { "key", G(loaded, "key"), "sheet", sheet.SelectedItem, "header", int.Parse(headerRow.Text), "mapping", mapping });
+      return D("key", G(loaded, "key"), "sheet", sheet.SelectedItem, "header", int.Parse(headerRow.Text), "mapping", mapping);
     }
 
     public void Build() {
       mapsPanel.Children.Clear();
       controls.Clear();
-      var result = owner.Call("import/headers", D(new Object[] { "key", G(loaded, "key"), "sheet", sheet.SelectedItem, "header", (Object)int.Parse(headerRow.Text) }));
+      var result = owner.Call("import/headers", D("key", G(loaded, "key"), "sheet", sheet.SelectedItem, "header", int.Parse(headerRow.Text)));
       var headers = A(G(result, "headers"));
       var mapping = G(result, "mapping");
       var grid = new Grid();
@@ -231,7 +231,7 @@ partial class ReceptionApp {
         box.SelectedIndex = G(mapping, keys[i]) == null ? 0 : (int)N(G(mapping, keys[i])) + 1;
         box.SelectionChanged += OnMappingChanged;
         controls[keys[i]] = box;
-        var cell = owner.V(new UIElement[] { owner.T(labels[i], 11, ReceptionApp.Muted, false), box });
+        var cell = owner.V(owner.T(labels[i], 11, Muted, false), box);
         cell.Margin = new Thickness(0, 0, 15, 12);
         Grid.SetRow(cell, i / 2);
         Grid.SetColumn(cell, i % 2);

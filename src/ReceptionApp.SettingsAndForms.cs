@@ -213,12 +213,12 @@ partial class ReceptionApp {
         page.Children.Add(H(B("Saisir des interventions",delegate{var r=Selected();if(r==null)throw new Exception("Créer un dossier avant de saisir une intervention.");Operation(r);},false)));
         var learning=Get(state,"learning");var runs=A(Get(learning,"runs"));
         page.Children.Add(Card(V(T("Phases clôturées",15,Navy,true),Table(new[]{"Dossier","Phase","Heures-personnes","Prévision initiale","Opérateurs","Interruptions min"},new[]{"ref","phase","hours","base","operators","breaks"},
-          runs.Select(r=>(Dictionary<string,object>)D("ref",Get(Ds.FirstOrDefault(d=>Get(d,"id")?.ToString()==S(Get(r,"dossier"))),"ref"),"phase",Get(r,"phase"),"hours",Dec(Get(r,"hours")),
+          runs.Select(r=>D("ref",Get(Ds.FirstOrDefault(d=>Get(d,"id")?.ToString()==S(Get(r,"dossier"))),"ref"),"phase",Get(r,"phase"),"hours",Dec(Get(r,"hours")),
             "base",Dec(Get(r,"baseline")),"operators",Get(r,"operators"),"breaks",Dec(Get(r,"break_minutes")))).ToList(),null,250))));
         var models=A(Get(learning,"models"));
         page.Children.Add(Card(V(T("Versions et contrôle de non-dégradation",15,Navy,true),
           Table(new[]{"Date","État","Entraînement","Contrôle","Erreur référence h·p","Erreur candidate h·p"},new[]{"ts","status","training","holdout","reference","candidate"},
-            models.Select(m=>{var metrics=Json.DeserializeObject(S(Get(m,"metrics")));return(Dictionary<string,object>)D("id",Get(m,"id"),"ts",Get(m,"ts"),"status",Get(m,"status"),
+            models.Select(m=>{var metrics=Json.DeserializeObject(S(Get(m,"metrics")));return D("id",Get(m,"id"),"ts",Get(m,"ts"),"status",Get(m,"status"),
               "training",Get(metrics,"training"),"holdout",Get(metrics,"holdout"),"reference",Dec(Get(metrics,"reference_mae")),"candidate",Dec(Get(metrics,"candidate_mae")));}).ToList(),
             delegate(Dictionary<string,object> r){if(S(Get(r,"status"))=="Refusé")throw new Exception("Le contrôle a refusé ce modèle : activation bloquée.");if(MessageBox.Show(win,"Activer cette version pour les nouvelles estimations ? Les mesures sources et versions antérieures restent conservées.","Validation du responsable",MessageBoxButton.YesNo)==MessageBoxResult.Yes){Call("model/activate",D("id",Get(r,"id")));Reload();Show("Apprentissage");}},250),
           Note("Au moins 10 phases réelles non exceptionnelles sont nécessaires. Entraînement sur les 70 % premières mesures, contrôle sur les suivantes. Les valeurs atypiques sont comptées comme exclues. Double-cliquez une version éligible pour l’activer ou revenir à une version antérieure. Le classeur historique en jours ouvrés n’est jamais utilisé comme des heures-personnes.",false))));
