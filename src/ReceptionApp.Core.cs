@@ -32,9 +32,7 @@ internal partial class ReceptionApp
 
  // Values read from JavaScriptSerializer data: G returns null when the key or the object is missing.
  static object G(object o,string k){var d=o as IDictionary<string,object>;object v;return d!=null&&k!=null&&d.TryGetValue(k,out v)?v:null;}
- static object Get(object o,string k){return G(o,k);}
  static string S(object o){return o==null?"":Convert.ToString(o,CultureInfo.InvariantCulture);}
- static string Text(object o){return S(o);}
  static List<object> A(object o){return o is IEnumerable&&!(o is string)&&!(o is IDictionary)?((IEnumerable)o).Cast<object>().ToList():new List<object>();}
  static Dictionary<string,object> D(params object[] kv){var d=new Dictionary<string,object>();for(int i=0;i+1<kv.Length;i+=2)d[S(kv[i])]=kv[i+1];return d;}
  static double N(object o){double v;return o is bool?((bool)o?1:0):double.TryParse(S(o).Replace(',','.').Replace(" ","").Replace("\u00A0",""),NumberStyles.Float,CultureInfo.InvariantCulture,out v)?v:0;}
@@ -44,7 +42,6 @@ internal partial class ReceptionApp
  static string Money(object o){return N(o).ToString("#,##0",Fr)+" €";}
  static string Date(object o){DateTime d;return DateTime.TryParse(S(o),CultureInfo.InvariantCulture,DateTimeStyles.None,out d)?d.ToString("dd/MM/yyyy"):S(o);}
  static int Int(object o){return (int)Math.Round(N(o));}
- static double Num(object o){return N(o);}
  static string Tok(string s){return Regex.Replace(s.Trim(),@"[^\w:]+","-");}
  static double U(double x){return Math.Round(x,2);}
  static double Hp(object d,string phase){return N(G(G(G(d,"estimate"),"phases"),phase));}

@@ -16,27 +16,27 @@ partial class ReceptionApp {
         Title("Paramètres","Tarifs, capacité, importations et sécurité locale", B("Sauvegarder",()=>Backup(),true), B("Restaurer",()=>Restore(),false));
         var values=new Dictionary<string,TextBox>();
         Grid f=Form(new[]{
-            "hourly_rate|Coût horaire chargé (€/h)|"+S(Get(Settings,"hourly_rate")),
-            "daily_capacity|Capacité journalière (h·p)|"+S(Get(Settings,"daily_capacity")),
-            "daily_fee|Frais indicatifs (€/jour)|"+S(Get(Settings,"daily_fee")),
-            "budget|Budget de référence (€)|"+S(Get(Settings,"budget"))},values);
+            "hourly_rate|Coût horaire chargé (€/h)|"+S(G(Settings,"hourly_rate")),
+            "daily_capacity|Capacité journalière (h·p)|"+S(G(Settings,"daily_capacity")),
+            "daily_fee|Frais indicatifs (€/jour)|"+S(G(Settings,"daily_fee")),
+            "budget|Budget de référence (€)|"+S(G(Settings,"budget"))},values);
         // Both cards save through the same endpoint with only their own fields, so each save sends
         // a partial set of settings.
         page.Children.Add(Card(V(T("Hypothèses métier",15,Navy,true),f,B("Enregistrer",()=>{Call("settings/save",Values(values));Reload();Show("Paramètres");},true))));
         var zone=new Dictionary<string,TextBox>();
         Grid abc=Form(new[]{
-            "abc_a|Seuil cumulé ABC A (%)|"+S(Get(Settings,"abc_a")),"abc_b|Seuil cumulé ABC B (%)|"+S(Get(Settings,"abc_b")),
-            "annual_budget|Budget annuel (€)|"+S(Get(Settings,"annual_budget")),
-            "target_units_per_hp|Objectif unités / h·p|"+S(Get(Settings,"target_units_per_hp")),
-            "dock_count|Quais (paramètre)|"+S(Get(Settings,"dock_count")),
-            "team_count|Équipes (paramètre)|"+S(Get(Settings,"team_count"))},zone);
+            "abc_a|Seuil cumulé ABC A (%)|"+S(G(Settings,"abc_a")),"abc_b|Seuil cumulé ABC B (%)|"+S(G(Settings,"abc_b")),
+            "annual_budget|Budget annuel (€)|"+S(G(Settings,"annual_budget")),
+            "target_units_per_hp|Objectif unités / h·p|"+S(G(Settings,"target_units_per_hp")),
+            "dock_count|Quais (paramètre)|"+S(G(Settings,"dock_count")),
+            "team_count|Équipes (paramètre)|"+S(G(Settings,"team_count"))},zone);
         page.Children.Add(Card(V(T("ABC et objectifs",15,Navy,true),abc,B("Enregistrer les seuils",()=>{Call("settings/save",Values(zone));Reload();Show("Paramètres");},true))));
         page.Children.Add(Card(V(T("Comptes Windows et rôles",15,Navy,true),B("Gérer les accès",()=>Accounts(),false))));
         var imports=Rows("imports");
         page.Children.Add(Card(V(T("Lots d’importation de dossiers",15,Navy,true),Table(new[]{"Fichier","Feuille","Date","Annulé"},new[]{"filename","sheet","ts","undone"},imports.Select(x=>(Dictionary<string,object>)x).ToList(),delegate(Dictionary<string,object> r){
             // An undo call fires only after the user confirms. Reload then Show rebuilds the page
             // so the lot's cancelled flag reflects the result.
-            if(MessageBox.Show(win,"Annuler le lot sélectionné ? Les valeurs originales resteront conservées.","Annulation de lot",MessageBoxButton.YesNo)==MessageBoxResult.Yes){Call("import/undo",D("id",Get(r,"id")));Reload();Show("Paramètres");}},220),
+            if(MessageBox.Show(win,"Annuler le lot sélectionné ? Les valeurs originales resteront conservées.","Annulation de lot",MessageBoxButton.YesNo)==MessageBoxResult.Yes){Call("import/undo",D("id",G(r,"id")));Reload();Show("Paramètres");}},220),
             T("Double-cliquez un lot pour demander son annulation. Un lot utilisé ne peut pas être annulé.",10,Muted,false))));
         page.Children.Add(Note(
           "Authentification nominative par compte Windows et droits contrôlés par le moteur local. Les bases restent locales : protéger le dossier avec les permissions Windows. La production V0.7 chiffre la base et les pièces internes avec SQLCipher. Un compte Windows responsable détient ce profil ; utiliser un coffre distinct par responsable. Le serveur multiutilisateur est hors de ce déploiement local.",true));
@@ -125,16 +125,16 @@ partial class ReceptionApp {
 
     void EditDossier(object d){
         string[] specs={
-            "ref|Référence TC / LTA|"+S(Get(d,"ref")),"supplier|Fournisseur|"+S(Get(d,"supplier")),
-            "mode|Flux : Maritime ou Aérien|"+(d==null?"Maritime":S(Get(d,"mode"))),"eta|Date prévue AAAA-MM-JJ|"+S(Get(d,"eta")),"status|Statut|"+(d==null?"Prévu":S(Get(d,"status"))),
-            "free_until|Fin de franchise AAAA-MM-JJ|"+S(Get(d,"free_until")),"bex|Nombre de BEX|"+(d==null?"0":S(Get(d,"bex"))),
-            "orders|Nombre de commandes|"+(d==null?"0":S(Get(d,"orders"))),"units|Unités|"+(d==null?"0":S(Get(d,"units"))),
-            "volume|Volume m³|"+(d==null?"0":S(Get(d,"volume"))),"complexity|Conditionnement|"+(d==null?"Palettes mixtes":S(Get(d,"complexity")))};
+            "ref|Référence TC / LTA|"+S(G(d,"ref")),"supplier|Fournisseur|"+S(G(d,"supplier")),
+            "mode|Flux : Maritime ou Aérien|"+(d==null?"Maritime":S(G(d,"mode"))),"eta|Date prévue AAAA-MM-JJ|"+S(G(d,"eta")),"status|Statut|"+(d==null?"Prévu":S(G(d,"status"))),
+            "free_until|Fin de franchise AAAA-MM-JJ|"+S(G(d,"free_until")),"bex|Nombre de BEX|"+(d==null?"0":S(G(d,"bex"))),
+            "orders|Nombre de commandes|"+(d==null?"0":S(G(d,"orders"))),"units|Unités|"+(d==null?"0":S(G(d,"units"))),
+            "volume|Volume m³|"+(d==null?"0":S(G(d,"volume"))),"complexity|Conditionnement|"+(d==null?"Palettes mixtes":S(G(d,"complexity")))};
         var values=new Dictionary<string,TextBox>();Window modal=null;
         // A new dossier always starts unchecked. An existing one takes its stored flag through
         // Convert.ToBoolean.
-        CheckBox available=new CheckBox{Content="Disponibilité effective confirmée",IsChecked=d!=null&&Convert.ToBoolean(Get(d,"available")),Margin=new Thickness(0,12,0,12)};
-        var body=V(T(d==null?"Nouveau dossier":"Modifier "+S(Get(d,"ref")),22,Navy,true),Form(specs,values),available,
+        CheckBox available=new CheckBox{Content="Disponibilité effective confirmée",IsChecked=d!=null&&Convert.ToBoolean(G(d,"available")),Margin=new Thickness(0,12,0,12)};
+        var body=V(T(d==null?"Nouveau dossier":"Modifier "+S(G(d,"ref")),22,Navy,true),Form(specs,values),available,
           Note("Statuts : Prévu, Disponible, Planifié, En cours, Réceptionné. Conditionnements : Palettes homogènes, Palettes mixtes, Cartons multiréférences, Vrac, Volumineux.",false));
         body.Children.Add(B("Enregistrer le dossier",delegate{
             // The checkbox is sent as a real boolean, unlike the text fields. IsChecked==true maps
@@ -142,21 +142,21 @@ partial class ReceptionApp {
             var p=new Dictionary<string,object>();foreach(var kv in values)p[kv.Key]=kv.Value.Text;p["available"]=available.IsChecked==true;
             // The id is added only when editing, which is how the save call tells an update from a
             // new dossier.
-            if(d!=null)p["id"]=Get(d,"id");Call("dossier/save",p);modal.Close();Reload();Show(current);},true));
+            if(d!=null)p["id"]=G(d,"id");Call("dossier/save",p);modal.Close();Reload();Show(current);},true));
         modal=new Window{Title="Dossier d’arrivage",Owner=win,Width=800,Height=800,WindowStartupLocation=WindowStartupLocation.CenterOwner,Background=Brushes.White,Resources=win.Resources};
         modal.Content=new ScrollViewer{Content=new Border{Padding=new Thickness(25),Child=body}}; modal.ShowDialog();
     }
     void AddContent(object d){
-        string title="Contenu — "+S(Get(d,"ref"));
+        string title="Contenu — "+S(G(d,"ref"));
         string[] specs={"bex|Référence BEX|","order_ref|Commande|","sku|Référence article|","description|Désignation|",
           "quantity|Quantité entrante|0","value|Valeur unitaire (€)|0","annual_consumption|Consommation annuelle (unités)|0",
           "stock|Stock disponible (unités)|0","daily_consumption|Consommation quotidienne (unités)|0","pending|Commandes en attente (unités)|0","source|Source|Saisie manuelle"};
-        SimpleForm(title,specs,p=>Call("content/save",p),D("dossier",Get(d,"id")));
+        SimpleForm(title,specs,p=>Call("content/save",p),D("dossier",G(d,"id")));
     }
     void AddTransport(object d){
         string title="Événement transport";
         string[] specs={"event|Événement|","event_date|Date AAAA-MM-JJ|"+DateTime.Today.ToString("yyyy-MM-dd"),"source|Source / document / portail|","reliability|Fiabilité|À vérifier"};
-        SimpleForm(title,specs,p=>Call("transport/save",p),D("dossier",Get(d,"id")),
+        SimpleForm(title,specs,p=>Call("transport/save",p),D("dossier",G(d,"id")),
           "Saisie manuelle sourcée. Les sources contradictoires ne sont pas écrasées : chaque événement reste distinct.");
     }
     void AddProvider(){
@@ -170,8 +170,8 @@ partial class ReceptionApp {
     void Operation(object d){
         // Both ids go through S before comparing, so numeric and string ids of the same value
         // still match.
-        var sessions=A(Get(Get(state,"learning"),"sessions")).Where(x=>S(Get(x,"dossier"))==S(Get(d,"id"))).ToList();
-        var page=V(T("Interventions — "+S(Get(d,"ref")),22,Navy,true),
+        var sessions=A(G(G(state,"learning"),"sessions")).Where(x=>S(G(x,"dossier"))==S(G(d,"id"))).ToList();
+        var page=V(T("Interventions — "+S(G(d,"ref")),22,Navy,true),
           Note("Ajoutez un relevé par intervalle à effectif constant. Plusieurs jours et reprises sont possibles. Clôturez la phase lorsque toutes ses interventions sont saisies.",false),
           H(B("+ Intervention",()=>SessionForm(d,null),true),B("Clôturer une phase",new DossierSessions{app=this,d=d}.FinishPhase,false)),
           Table(new[]{"Phase","Début","Fin","Effectif","Heures-personnes","Unités"},new[]{"phase","start","end","operators","hours","units"},sessions.Select(r=>(Dictionary<string,object>)r).ToList(),delegate(Dictionary<string,object> r){SessionForm(d,r);},350),
@@ -180,18 +180,18 @@ partial class ReceptionApp {
     }
     void SessionForm(object d,object old){
         string title=old==null?"Nouvelle intervention":"Correction d’une intervention";
-        string[] specs={"phase|Phase|"+(old==null?"Dépotage":S(Get(old,"phase"))),
-          "start|Début AAAA-MM-JJTHH:MM|"+(old==null?DateTime.Today.ToString("yyyy-MM-dd")+"T07:30":S(Get(old,"start"))),
-          "end|Fin AAAA-MM-JJTHH:MM|"+(old==null?DateTime.Today.ToString("yyyy-MM-dd")+"T10:30":S(Get(old,"end"))),
-          "operators|Nombre d’opérateurs|"+(old==null?"1":S(Get(old,"operators"))),
-          "break_minutes|Pauses par opérateur (minutes)|"+(old==null?"0":S(Get(old,"break_minutes"))),
-          "units|Unités de cette intervention|"+(old==null?"0":S(Get(old,"units"))),
-          "source|Source|"+(old==null?"Relevé terrain":S(Get(old,"source"))),
-          "waiting_reason|Motif des interruptions|"+S(Get(old,"waiting_reason")),
+        string[] specs={"phase|Phase|"+(old==null?"Dépotage":S(G(old,"phase"))),
+          "start|Début AAAA-MM-JJTHH:MM|"+(old==null?DateTime.Today.ToString("yyyy-MM-dd")+"T07:30":S(G(old,"start"))),
+          "end|Fin AAAA-MM-JJTHH:MM|"+(old==null?DateTime.Today.ToString("yyyy-MM-dd")+"T10:30":S(G(old,"end"))),
+          "operators|Nombre d’opérateurs|"+(old==null?"1":S(G(old,"operators"))),
+          "break_minutes|Pauses par opérateur (minutes)|"+(old==null?"0":S(G(old,"break_minutes"))),
+          "units|Unités de cette intervention|"+(old==null?"0":S(G(old,"units"))),
+          "source|Source|"+(old==null?"Relevé terrain":S(G(old,"source"))),
+          "waiting_reason|Motif des interruptions|"+S(G(old,"waiting_reason")),
           "reason|Motif de correction (obligatoire si correction)|"};
         // A correction carries "supersedes" with the old record's id, so the previous version can
         // be kept rather than edited in place.
-        SimpleForm(title,specs,p=>Call("phase/session",p),old==null?D("dossier",Get(d,"id")):D("dossier",Get(d,"id"),"supersedes",Get(old,"id")),
+        SimpleForm(title,specs,p=>Call("phase/session",p),old==null?D("dossier",G(d,"id")):D("dossier",G(d,"id"),"supersedes",G(old,"id")),
           "Les tarifs sont conservés à la date du relevé. Les pauses sont déduites avant multiplication par l’effectif.");
     }
     void Accounts(){
@@ -200,7 +200,7 @@ partial class ReceptionApp {
           Note("Le premier compte Windows devient administrateur à l’installation. Ajouter uniquement des utilisateurs Windows existants ; aucun mot de passe n’est stocké.",false),
           B("Ajouter ou modifier un accès",delegate{
             SimpleForm("Droits d’un compte Windows",new[]{"name|Compte Windows (DOMAINE ou PC\\utilisateur)|","role|Administrateur, Responsable, Opérateur, Lecture, Finance, RH|Lecture","enabled|Actif : OUI ou NON|OUI"},
-              p=>{p["enabled"]=S(Get(p,"enabled")).ToUpperInvariant()=="OUI";Call("security/save",p);},null,null);
+              p=>{p["enabled"]=S(G(p,"enabled")).ToUpperInvariant()=="OUI";Call("security/save",p);},null,null);
           },false),Table(new[]{"Compte","Rôle","Actif"},new[]{"name","role","enabled"},users.Select(r=>(Dictionary<string,object>)r).ToList(),null,320)),850,650);
     }
 
@@ -211,16 +211,16 @@ partial class ReceptionApp {
         // Throwing here is the way to refuse when no dossier is selected. The message names the
         // missing step.
         page.Children.Add(H(B("Saisir des interventions",delegate{var r=Selected();if(r==null)throw new Exception("Créer un dossier avant de saisir une intervention.");Operation(r);},false)));
-        var learning=Get(state,"learning");var runs=A(Get(learning,"runs"));
+        var learning=G(state,"learning");var runs=A(G(learning,"runs"));
         page.Children.Add(Card(V(T("Phases clôturées",15,Navy,true),Table(new[]{"Dossier","Phase","Heures-personnes","Prévision initiale","Opérateurs","Interruptions min"},new[]{"ref","phase","hours","base","operators","breaks"},
-          runs.Select(r=>D("ref",Get(Ds.FirstOrDefault(d=>Get(d,"id")?.ToString()==S(Get(r,"dossier"))),"ref"),"phase",Get(r,"phase"),"hours",Dec(Get(r,"hours")),
-            "base",Dec(Get(r,"baseline")),"operators",Get(r,"operators"),"breaks",Dec(Get(r,"break_minutes")))).ToList(),null,250))));
-        var models=A(Get(learning,"models"));
+          runs.Select(r=>D("ref",G(Ds.FirstOrDefault(d=>G(d,"id")?.ToString()==S(G(r,"dossier"))),"ref"),"phase",G(r,"phase"),"hours",Dec(G(r,"hours")),
+            "base",Dec(G(r,"baseline")),"operators",G(r,"operators"),"breaks",Dec(G(r,"break_minutes")))).ToList(),null,250))));
+        var models=A(G(learning,"models"));
         page.Children.Add(Card(V(T("Versions et contrôle de non-dégradation",15,Navy,true),
           Table(new[]{"Date","État","Entraînement","Contrôle","Erreur référence h·p","Erreur candidate h·p"},new[]{"ts","status","training","holdout","reference","candidate"},
-            models.Select(m=>{var metrics=Json.DeserializeObject(S(Get(m,"metrics")));return D("id",Get(m,"id"),"ts",Get(m,"ts"),"status",Get(m,"status"),
-              "training",Get(metrics,"training"),"holdout",Get(metrics,"holdout"),"reference",Dec(Get(metrics,"reference_mae")),"candidate",Dec(Get(metrics,"candidate_mae")));}).ToList(),
-            delegate(Dictionary<string,object> r){if(S(Get(r,"status"))=="Refusé")throw new Exception("Le contrôle a refusé ce modèle : activation bloquée.");if(MessageBox.Show(win,"Activer cette version pour les nouvelles estimations ? Les mesures sources et versions antérieures restent conservées.","Validation du responsable",MessageBoxButton.YesNo)==MessageBoxResult.Yes){Call("model/activate",D("id",Get(r,"id")));Reload();Show("Apprentissage");}},250),
+            models.Select(m=>{var metrics=Json.DeserializeObject(S(G(m,"metrics")));return D("id",G(m,"id"),"ts",G(m,"ts"),"status",G(m,"status"),
+              "training",G(metrics,"training"),"holdout",G(metrics,"holdout"),"reference",Dec(G(metrics,"reference_mae")),"candidate",Dec(G(metrics,"candidate_mae")));}).ToList(),
+            delegate(Dictionary<string,object> r){if(S(G(r,"status"))=="Refusé")throw new Exception("Le contrôle a refusé ce modèle : activation bloquée.");if(MessageBox.Show(win,"Activer cette version pour les nouvelles estimations ? Les mesures sources et versions antérieures restent conservées.","Validation du responsable",MessageBoxButton.YesNo)==MessageBoxResult.Yes){Call("model/activate",D("id",G(r,"id")));Reload();Show("Apprentissage");}},250),
           Note("Au moins 10 phases réelles non exceptionnelles sont nécessaires. Entraînement sur les 70 % premières mesures, contrôle sur les suivantes. Les valeurs atypiques sont comptées comme exclues. Double-cliquez une version éligible pour l’activer ou revenir à une version antérieure. Le classeur historique en jours ouvrés n’est jamais utilisé comme des heures-personnes.",false))));
     }
 }
