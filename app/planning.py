@@ -156,7 +156,7 @@ def forecast_for(db, days, ds):
 
 def compare_for(db, on, ds):
     """The `optimizer/compare` result for the day `on` and the dossiers `ds`."""
-    import dossiers as dm  # the priority score (issue 4)
+    import dossiers as dm  # the priority score
     s, res, cons = settings(db), resources(db), constraints(db)
     dm.rank(db, ds, s)
     cap, rate = capacity(db, s, on), num(s["hourly_rate"])
@@ -260,5 +260,5 @@ def planning_state(db, out):
     cap = num(out["settings"]["daily_capacity"])
     days, _ = project(db, out["dossiers"], datetime.date.today() + datetime.timedelta(1), 365,
                       lambda on: cap if datetime.date.fromisoformat(on).weekday() < 5 else 0)
-    # The Effectifs page reads state.backlog (CONTRACT.md places it in resources): both hold it.
+    # The Effectifs page reads state.backlog; resources.backlog holds the same lists.
     out["backlog"] = out["resources"]["backlog"] = {ph: [r["phases"][ph]["remaining"] for r in days] for ph in PHASES}

@@ -114,7 +114,7 @@ internal partial class ReceptionApp
   Application.Current.Run(win);
  }
 
- // What no file holds.
+ // Home page, dossier actions, cost tabs, generic import, draft composing, the plan's start and the measured hours.
  void HomePage()
  {
   page.Children.Clear();current="Accueil";var open=Ds.Where(d=>S(G(d,"status"))!="Réceptionné").ToList();

@@ -67,8 +67,8 @@ partial class ReceptionApp{
     void Providers(){Title("Prestataires","Annuaire et coordonnées professionnelles",B("+ Ajouter un prestataire",AddProvider,true));page.Children.Add(Card(Table(new[]{"Nom","Catégorie","E-mail","Téléphone","Notes"},new[]{"name","category","email","phone","notes"},Rows("providers").Select(r=>(Dictionary<string,object>)r).ToList(),null,390)));page.Children.Add(Note("Évaluation des délais, fiabilité ETA, incidents et relances automatiques : données et connecteurs à compléter. Aucun e-mail n’est envoyé sans validation.",false));}
     /// <summary>
     /// With a dossier id, the entries are filtered to those whose detail text contains "id="
-    /// followed by that id, and the page title is not set again. Because this is a substring match,
-    /// an id that is a prefix of another id also matches the longer id's entries.
+    /// followed by that id and a space, so id 1 does not take id 12's entries, and the page title
+    /// is not set again.
     /// </summary>
     void Audit(string dossier=null){if(dossier==null)Title("Journal d’audit","Sources, décisions, anciennes/nouvelles valeurs et provenance");var rows=Rows("audit").Where(x=>dossier==null||S(G(x,"detail")).Contains("id="+dossier+" "));page.Children.Add(Card(Table(new[]{"Horodatage","Action","Acteur","Détails"},new[]{"ts","action","actor","detail"},rows.Select(r=>(Dictionary<string,object>)r).ToList(),r=>Modal("Trace détaillée",T(S(G(r,"detail"))+"\n\nSHA-256 : "+S(G(r,"hash")),12,null,false),820,620),470)));page.Children.Add(Note("Chaînage SHA-256 et blocage des modifications ordinaires. Pas d’ancrage externe contre le remplacement complet de la base par un administrateur.",false));}
     /// <summary>
