@@ -110,11 +110,11 @@ def call(db, name, payload):
     if name not in ACTIONS:
         raise Refus("Action inconnue : " + str(name))
     fn, role, write = ACTIONS[name]
-    r, enabled = account(db)
+    user_role, enabled = account(db)
     if not enabled:
         raise Refus("Compte désactivé : " + user())
-    if role not in ROLES.get(r, ()):
-        raise Refus("Action non autorisée pour le rôle " + r + " : " + name)
+    if role not in ROLES.get(user_role, ()):
+        raise Refus("Action non autorisée pour le rôle " + user_role + " : " + name)
     payload = payload if isinstance(payload, dict) else {}
     ctx = {"detail": None}
     result = fn(db, payload, ctx) if fn.__code__.co_argcount > 2 else fn(db, payload)
@@ -221,7 +221,7 @@ def initial_phases(d, s):
     f = complexity_factor(d.get("complexity"))
     out = {}
     for ph, (field, per) in RULES.items():
-        per = per if per is not None else 1 / max(1.0, num(s.get("target_units_per_hp"), 60))
+        per = per if per is not None else 1 / max(1.0, num(s.get("target_units_per_hp"), DEFAULTS["target_units_per_hp"]))
         out[ph] = round(num(d.get(field)) * per * f, 2)
     return out
 

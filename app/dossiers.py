@@ -189,13 +189,13 @@ def import_headers(db, p):
 
 @action("import/preview", "op", write=False)
 def import_preview(db, p):
-    data, h, m = LOADED[p["key"]][1][p["sheet"]], int(p["header"]), p.get("mapping") or {}
+    data, header_row, mapping = LOADED[p["key"]][1][p["sheet"]], int(p["header"]), p.get("mapping") or {}
     out = {"rows": 0, "valid": [], "errors": []}
-    for line, r in enumerate(data[h:], h + 1):
+    for line, r in enumerate(data[header_row:], header_row + 1):
         if any(text(c) for c in r):
             out["rows"] += 1
             try:
-                v = {k: value(k, r[i] if i < len(r) else None) for k, i in m.items() if k in FIELDS and i is not None}
+                v = {k: value(k, r[i] if i < len(r) else None) for k, i in mapping.items() if k in FIELDS and i is not None}
                 if not v.get("ref"):
                     raise Refus("Référence manquante.")
                 out["valid"].append(v)

@@ -21,8 +21,7 @@ RULE = ("Chaque ligne de chaque feuille est conservée séparément (référence
 
 
 def tokens(h):
-    t = fold(h)
-    return [w for w in re.findall(r"[a-z0-9]+", t) if w not in STOP]
+    return [w for w in re.findall(r"[a-z0-9]+", fold(h)) if w not in STOP]
 
 
 def field(h):

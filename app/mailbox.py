@@ -162,15 +162,15 @@ def review(db, p):
     return {"id": r["id"], "subject": r["subject"], "recipient": r["recipient"], "body": r["body"], "status": r["status"], "sha256": digest(r)}
 
 
-def checked(db, p, status, confirmed):
+def checked(db, p, expected_status, confirm_key):
     r = db.execute("SELECT * FROM mail_drafts WHERE id=?", (p.get("id"),)).fetchone()
     if not r:
         raise Refus("Brouillon introuvable.")
-    if r["status"] != status:
-        raise Refus("Brouillon à l’état « %s » : « %s » attendu." % (r["status"], status))
+    if r["status"] != expected_status:
+        raise Refus("Brouillon à l’état « %s » : « %s » attendu." % (r["status"], expected_status))
     if not text(p.get("sha256")) == digest(r) == r["sha256"]:
         raise Refus("Le contenu du brouillon a changé depuis sa relecture : préparer un nouveau brouillon.")
-    if not yes(p.get(confirmed)):
+    if not yes(p.get(confirm_key)):
         raise Refus("Confirmation manquante.")
     return r
 

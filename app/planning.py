@@ -24,7 +24,7 @@ def pauses(r):
 
 
 def working(res, on):
-    """Validated resources working on the day `on` (0 = Monday)."""
+    """Validated resources whose weekdays (0 = Monday) include the date `on`."""
     wd = datetime.date.fromisoformat(on).weekday()
     return [r for r in res if r["validated"] and wd in json.loads(r["weekdays"] or "[]")]
 
@@ -128,13 +128,13 @@ def project(db, ds, first, n, cap):
     for i in range(n):
         on = (first + datetime.timedelta(i)).isoformat()
         c = cap(on)
-        for eta, ph in todo:
+        for eta, left in todo:
             if eta > on:
                 break
-            for k in PHASES:
-                x = min(ph[k], c)
-                ph[k], c = ph[k] - x, c - x
-        out.append({"day": on, "phases": {k: {"remaining": round(sum(ph[k] for eta, ph in todo if eta <= on), 2)} for k in PHASES}})
+            for ph in PHASES:
+                x = min(left[ph], c)
+                left[ph], c = left[ph] - x, c - x
+        out.append({"day": on, "phases": {ph: {"remaining": round(sum(left[ph] for eta, left in todo if eta <= on), 2)} for ph in PHASES}})
     return out, stuck
 
 

@@ -196,7 +196,7 @@ partial class ReceptionApp {
     }
     void Accounts(){
         List<object> users=A(Call("security/users",null));
-        Window w=Modal("Comptes Windows",V(T("Accès nominatifs",22,Navy,true),
+        Modal("Comptes Windows",V(T("Accès nominatifs",22,Navy,true),
           Note("Le premier compte Windows devient administrateur à l’installation. Ajouter uniquement des utilisateurs Windows existants ; aucun mot de passe n’est stocké.",false),
           B("Ajouter ou modifier un accès",delegate{
             SimpleForm("Droits d’un compte Windows",new[]{"name|Compte Windows (DOMAINE ou PC\\utilisateur)|","role|Administrateur, Responsable, Opérateur, Lecture, Finance, RH|Lecture","enabled|Actif : OUI ou NON|OUI"},

@@ -11,12 +11,12 @@ import argparse, base64, datetime, glob, os, re, socketserver, sys, threading
 sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
 import tlscert
 
-A = argparse.ArgumentParser()
+PARSER = argparse.ArgumentParser()
 for k in ("--folder", "--user", "--password"):
-    A.add_argument(k, required=True)
-A.add_argument("--imap-port", type=int, default=0)
-A.add_argument("--smtp-port", type=int, default=0)
-ARGS = A.parse_args()
+    PARSER.add_argument(k, required=True)
+PARSER.add_argument("--imap-port", type=int, default=0)
+PARSER.add_argument("--smtp-port", type=int, default=0)
+ARGS = PARSER.parse_args()
 CTX, CERT = tlscert.make(os.path.join(ARGS.folder, "tls"))
 UIDS, LOCK = {}, threading.Lock()
 

@@ -18,8 +18,7 @@ def linked(engine, tmp_path):
     engine("tracking/link", {"ref": "D1", "carrier": "MSC", "kind": "TC", "reference": "MSCU1234565", "dossier": 1})
     (tmp_path / "ev.json").write_text(json.dumps(EV), encoding="utf-8")
     (tmp_path / "ev.csv").write_text("link;external_id;event_time;milestone;event_status;eta;note\n1;C1;2025-02-04T08:00:00Z;ARRI;ESTIMATED;2025-03-10;x\n", encoding="utf-8")
-    imp = {"source": "Export MSC", "authorized": "OUI", "watch": "NON", "path": str(tmp_path / "ev.json"), "format": "json"}
-    return imp
+    return {"source": "Export MSC", "authorized": "OUI", "watch": "NON", "path": str(tmp_path / "ev.json"), "format": "json"}
 
 
 def test_import_rules(engine, tmp_path):
