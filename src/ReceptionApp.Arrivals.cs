@@ -100,8 +100,8 @@ internal partial class ReceptionApp
   {
    var info=V(T("Informations principales",14,Navy,true),Gap(12),Row("TC / référence",S(G(d,"ref"))),Row("Type de flux",S(G(d,"mode"))),Row("Date prévue",Date(G(d,"eta"))),Row("Disponibilité",Convert.ToBoolean(G(d,"available"))?"Confirmée":"À confirmer"),Row("Fournisseur",S(G(d,"supplier"))),Row("Volume",Dec(G(d,"volume"))+" m³"),Row("Unités",F(G(d,"units"))),Row("BEX / commandes",F(G(d,"bex"))+" / "+F(G(d,"orders"))),Row("ABC / couverture",S(G(d,"abc"))+" / "+(G(d,"coverage")==null?"non disponible":Dec(G(d,"coverage"))+" j")),Gap(8),B("Compléter le contenu",()=>AddContent(d)));
    var transport=V(T("Suivi du transport",14,Navy,true),Gap(14),TransportTimeline(d),Gap(10),B("Ajouter un événement",()=>AddTransport(d)),B("",null));
-   var alt=V(T("Analyse et recommandation",14,Navy,true),Gap(10),H(IconTile("alert",C("#F32F56"),"#FFF0F3"),V(T("À examiner",19,C("#E62D50"),true),T("Décision du responsable",11,Muted))),Gap(12),T(S(G(G(d,"priority"),"reason")),12,Navy),Gap(12),PhaseBars(new List<object>{d}),Note(S(G(G(d,"estimate"),"confidence"))+". Les événements portent leur source et leur fiabilité."),B("Planifier ce TC",()=>Show("Planning"),true),Gap(8),B("Voir les scénarios",()=>Show("Effectifs")));
-   page.Children.Add(Columns(new double[]{1,1,1.15},Card(info),Card(transport),Card(alt)));
+   var analysis=V(T("Analyse et recommandation",14,Navy,true),Gap(10),H(IconTile("alert",C("#F32F56"),"#FFF0F3"),V(T("À examiner",19,C("#E62D50"),true),T("Décision du responsable",11,Muted))),Gap(12),T(S(G(G(d,"priority"),"reason")),12,Navy),Gap(12),PhaseBars(new List<object>{d}),Note(S(G(G(d,"estimate"),"confidence"))+". Les événements portent leur source et leur fiabilité."),B("Planifier ce TC",()=>Show("Planning"),true),Gap(8),B("Voir les scénarios",()=>Show("Effectifs")));
+   page.Children.Add(Columns(new double[]{1,1,1.15},Card(info),Card(transport),Card(analysis)));
   }
  }
 
