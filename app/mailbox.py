@@ -154,18 +154,21 @@ def draft(db, p, ctx):
     return {"id": ident}
 
 
-@action("mailbox/review", "resp", write=False)
-def review(db, p):
+def stored_draft(db, p):
     r = db.execute("SELECT * FROM mail_drafts WHERE id=?", (p.get("id"),)).fetchone()
     if not r:
         raise Refus("Brouillon introuvable.")
+    return r
+
+
+@action("mailbox/review", "resp", write=False)
+def review(db, p):
+    r = stored_draft(db, p)
     return {"id": r["id"], "subject": r["subject"], "recipient": r["recipient"], "body": r["body"], "status": r["status"], "sha256": digest(r)}
 
 
 def checked(db, p, expected_status, confirm_key):
-    r = db.execute("SELECT * FROM mail_drafts WHERE id=?", (p.get("id"),)).fetchone()
-    if not r:
-        raise Refus("Brouillon introuvable.")
+    r = stored_draft(db, p)
     if r["status"] != expected_status:
         raise Refus("Brouillon à l’état « %s » : « %s » attendu." % (r["status"], expected_status))
     if not text(p.get("sha256")) == digest(r) == r["sha256"]:
