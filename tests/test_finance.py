@@ -67,10 +67,12 @@ def test_an_invoice_marks_its_assessment_invoiced(engine):
 
 def test_amounts_projection_and_period_report(engine, tmp_path):
     month = datetime.date.today().strftime("%Y-%m")
-    for period, kind, amount, source in ((month, "Réalisé", "1000", "Paie"), (month, "Prévision", "2000", "Hypothèse"), (month[:4] + "-01", "Budget", "10000", "Budget voté")):
+    budget = month[:4] + ("-12" if month.endswith("-01") else "-01")  # the projection's year, never the reported month
+    for period, kind, amount, source in ((month, "Réalisé", "1000", "Paie"), (month, "Prévision", "2000", "Hypothèse"), (budget, "Budget", "10000", "Budget voté")):
         engine("financial/save", {"period": period, "category": "Moyens humains", "amount": amount, "kind": kind, "source": source})
     assert "Période invalide" in engine.refused("financial/save", {"period": "2025-13", "kind": "Réalisé", "amount": "1"})
-    assert engine.state()["finance"][0]["kind"] == "Budget"
+    kinds = ["Budget", "Réalisé", "Prévision"] if budget < month else ["Réalisé", "Prévision", "Budget"]  # by period, then as saved
+    assert [r["kind"] for r in engine.state()["finance"]] == kinds
     p = engine("projection", {"year": int(month[:4])})
     assert (p["budget"], p["real"], p["forecast"], p["central"], p["optimized"], p["prudent"]) == (10000, 1000, 2000, 3000, 2840, 3160)
     engine("reinforcement/save", dict(STAFF, title="Stocké", note=""))

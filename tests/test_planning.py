@@ -111,4 +111,4 @@ def test_forecast_recovery_and_backlog(engine):
     f = engine("forecast", {"days": 30})
     assert f["recovery_date"] == "" and f["remaining"] > 0
     backlog = engine.state()["backlog"]
-    assert [len(backlog[p]) for p in ("Dépotage", "Pointage", "Rangement")] == [365] * 3 and backlog["Dépotage"][0] > 0
+    assert [len(backlog[p]) for p in ("Dépotage", "Pointage", "Rangement")] == [365] * 3 and backlog["Dépotage"][(MON - datetime.date.today()).days - 1] > 0  # DAY: the backlog starts tomorrow
